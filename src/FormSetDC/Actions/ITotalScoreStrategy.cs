@@ -1,0 +1,12 @@
+using System.Text.Json;
+
+namespace Bio.Core.FormSetDC.Actions
+{
+    /// <summary>
+    /// 总分计算策略接口
+    /// </summary>
+    internal interface ITotalScoreStrategy
+    {
+        double CalculateTotalScore(List<(double, double?)> individualScores, JsonElement? options);
+    }
+}
