@@ -1,4 +1,5 @@
 using Bio.Models;
+using Bio.Core.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;

@@ -7,40 +7,13 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Bio.Core.Extensions;
 using Bio.Core.Services;
 using Bio.Services;
-using Bio.Models.Requests;
 using Bio.Models;
 using System.Collections.Concurrent;
 using Npgsql;
 
 namespace Bio.Core.FormSetDC;
-/// <summary>
-/// 性能指标数据类
-/// </summary>
-public class FormsetPerformanceMetrics
-{
-    /// <summary>
-    /// 操作类型
-    /// </summary>
-    public PerformanceOperationType OperationType { get; set; }
-
-    /// <summary>
-    /// 操作耗时（毫秒）
-    /// </summary>
-    public double ElapsedMilliseconds { get; set; }
-
-    /// <summary>
-    /// 元数据
-    /// </summary>
-    public Dictionary<string, object> Metadata { get; set; } = new();
-
-    /// <summary>
-    /// 时间戳
-    /// </summary>
-    public DateTime Timestamp { get; set; } = DateTime.Now;
-}
 /// <summary>
 /// FormSetService工厂
 /// </summary>

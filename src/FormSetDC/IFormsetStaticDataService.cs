@@ -42,8 +42,8 @@ namespace Bio.Core.FormSetDC
         /// <param name="formSetId">表单集ID</param>
         /// <param name="questionIds">题目ID集合</param>
         /// <param name="cancellationToken">取消令牌</param>
-        /// <returns>字典：key=题目ID，value=(表名, 列名, mappingID, 是否为附属卡片)</returns>
-        Task<IReadOnlyDictionary<Guid, (string TableName, string ColumnName, Guid MappingId, bool IsSubCard)>> 
+        /// <returns>字典：key=题目ID，value=(表名, 列名, 卡片ID, 是否为多实例卡片)</returns>
+        Task<IReadOnlyDictionary<Guid, (string TableName, string? ColumnName, Guid CardId, bool IsRepeatableCard)>> 
             GetQuestionColumnMappingsAsync(Guid formSetId, IReadOnlyCollection<Guid> questionIds, CancellationToken cancellationToken = default);
 
         /// <summary>

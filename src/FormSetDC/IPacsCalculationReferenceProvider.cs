@@ -9,3 +9,10 @@ public interface IPacsCalculationReferenceProvider
         PacsCalculationReferenceRequest request,
         CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// A request for reference items; the application that supplies the provider defines what it carries.
+/// </summary>
+public class PacsCalculationReferenceRequest
+{
+}

@@ -312,7 +312,7 @@ public class CardService
         var thisForm = newParentCard?.form ?? card.form;
         await _basicCardService.MoveCardToAnotherContainerAsync(card,
             newParentCard: newParentCard,
-            form: newParentCard == null ? thisForm : null);
+            newParentForm: newParentCard == null ? thisForm : null);
     }
 
     /// <summary>

@@ -502,23 +502,20 @@ namespace Bio.Services
             DateTime? startDate = hospitalizedInfo.hospitalized_start_date switch
             {
                 DateTime dt => dt,
-                DateOnly d => d.ToDateTime(TimeOnly.MinValue),
                 _ => null
             };
             
             DateTime? endDate = hospitalizedInfo.hospitalized_end_date switch
             {
                 DateTime dt => dt,
-                DateOnly d => d.ToDateTime(TimeOnly.MinValue),
                 _ => null
             };
             
             if (startDate.HasValue && endDate.HasValue)
             {
                 // TimeSpan.Days keeps only whole days and drops the remainder, so 1 Mar 08:00 to 3
-                // Mar 07:00 gives 1, not 2. DateOnly values are taken at midnight, so 1 Mar to 3
-                // Mar gives exactly 2. An end date earlier than the start gives a negative count,
-                // and it is not clamped.
+                // Mar 07:00 gives 1, not 2. An end date earlier than the start gives a negative
+                // count, and it is not clamped.
                 return (endDate.Value - startDate.Value).Days;
             }
             
@@ -540,14 +537,12 @@ namespace Bio.Services
             DateTime? startDate = hospitalizedInfo.hospitalized_start_date switch
             {
                 DateTime dt => dt,
-                DateOnly d => d.ToDateTime(TimeOnly.MinValue),
                 _ => null
             };
             
             DateTime? endDate = hospitalizedInfo.hospitalized_end_date switch
             {
                 DateTime dt => dt,
-                DateOnly d => d.ToDateTime(TimeOnly.MinValue),
                 _ => null
             };
             

@@ -7,6 +7,6 @@ namespace Bio.Core.FormSetDC.Actions
     /// </summary>
     internal interface ITotalScoreStrategy
     {
-        double CalculateTotalScore(List<(double, double?)> individualScores, JsonElement? options);
+        double CalculateTotalScore(List<(double score, double? weight)> individualScores, JsonElement? options);
     }
 }
