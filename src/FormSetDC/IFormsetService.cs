@@ -23,6 +23,7 @@ public interface IFormsetService : IAsyncDisposable
     event Action<FormsetPerformanceMetrics>? OnPerformanceMetrics;
     Task InitializeAsync();
     List<Guid> GetSubCardIdList(Guid cardId);
+    IReadOnlyList<Guid> GetAllSubCardIdList(Guid cardId);
     Task<Guid> AddSubCard(Guid cardId);
     Task DeleteSubCard(Guid cardId, Guid subCardId);
 

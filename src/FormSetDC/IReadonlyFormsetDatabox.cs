@@ -34,5 +34,13 @@ namespace Bio.Core.FormSetDC
         bool TryGetQuestionConfigValue(QuestionKey questionKey, string configKey, out string? configValue);
         bool TryGetQuestionVisibleOptions(QuestionKey questionKey, out List<string> visibleOptions);
         IReadOnlyCollection<QuestionKey> GetQuestionKeysForQuestionId(Guid questionId);
+        IReadOnlyList<Guid> GetAllSubCardIdList(Guid cardId);
+        IReadOnlyList<Guid> GetSubCardIdList(Guid cardId, Guid parentSubCardId);
+        bool TryGetCardVisibility(Guid cardId, Guid? subCardId, out bool isVisible);
+        bool TryGetQuestionValueChange(QuestionKey key, out QuestionValueChange change);
+        bool TryGetLinkedSubCardId(Guid subCardId, out Guid linkedSubCardId);
+        IReadOnlyList<Guid> GetLinkedSubCardIdList(Guid subCardId);
+        bool TryGetSubCardParent(Guid subCardId, out Guid? parentSubCardId);
+        bool TryGetSubCardOwnerCardId(Guid subCardId, out Guid ownerCardId);
     }
 }
