@@ -2,7 +2,9 @@ using Bio.Core.Authentication.IRepository;
 using Bio.Core.Authentication.Repository;
 using Bio.Core.Authentication.Service;
 using Bio.Core.FormSetDC.V2.Internal;
+using Bio.Core.Permission;
 using Bio.Models;
+using Bio.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -30,6 +32,9 @@ public static class ExampleHost
         services.AddSingleton<RefreshTokenRepository>();
         services.AddSingleton<IRefreshTokenRepository, CachedRefreshTokenRepository>();
         services.AddHostedService<EmptyPasswordAuditService>();
+
+        services.AddScopedPermissionService();
+        services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
         return services;
     }
 
