@@ -46,8 +46,8 @@ public class ScopedPermissionService : IPermissionService
         // effectiveAt 为空时用上海当前时间（与数据库时区一致）
         var now = effectiveAt
             ?? TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, ShanghaiTz);
-        // 将 effectiveAt 按上海时区显式转换为带时区偏移的 DateTimeOffset，再以 UTC 时间与数据库比较
-        var nowOffset = new DateTimeOffset(now, ShanghaiTz.GetUtcOffset(now));
+        // 未指定 Kind 的 effectiveAt 按上海时区转换为带时区偏移的 DateTimeOffset（UTC/本地时间按自身偏移），再以 UTC 时间与数据库比较
+        var nowOffset = now.Kind == DateTimeKind.Unspecified ? new DateTimeOffset(now, ShanghaiTz.GetUtcOffset(now)) : new DateTimeOffset(now);
 
         // Only scopes valid at the moment are kept: valid_from is inclusive and valid_until
         // exclusive, and a null bound is open. Newest rows come first, so the later dedupe keeps

@@ -10,7 +10,7 @@ public interface IRefreshTokenRepository
     Task AddAsync(sys_refresh_token token, CancellationToken ct = default);
     Task<sys_refresh_token?> GetByHashAsync(string tokenHash, CancellationToken ct = default);
     /// <summary>
-    /// The revocation time is stored as passed and its DateTime kind is not normalised, unlike
+    /// The revocation time is stored with its DateTime kind set to Unspecified, as in
     /// RevokeAllByUserAsync.
     /// </summary>
     Task RevokeAsync(Guid id, DateTime revokedAt, CancellationToken ct = default);

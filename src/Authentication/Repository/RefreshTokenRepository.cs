@@ -23,6 +23,7 @@ public class RefreshTokenRepository : IRefreshTokenRepository
     public async Task AddAsync(sys_refresh_token token, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        token.expires_at = DateTime.SpecifyKind(token.expires_at, DateTimeKind.Unspecified);
         db.sys_refresh_token.Add(token);
         await db.SaveChangesAsync(ct);
     }
@@ -40,7 +41,7 @@ public class RefreshTokenRepository : IRefreshTokenRepository
         // An unknown id is a silent no-op rather than an error.
         if (token != null)
         {
-            token.revoked_at = revokedAt;
+            token.revoked_at = DateTime.SpecifyKind(revokedAt, DateTimeKind.Unspecified);
             await db.SaveChangesAsync(ct);
         }
     }

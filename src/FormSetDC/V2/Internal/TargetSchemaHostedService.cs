@@ -40,11 +40,12 @@ public class TargetSchemaHostedService : IHostedService
             // 从元数据表读取表列定义
             var tableColumnDefinitions = await GetAllTableColumnDefinitionsAsync(cancellationToken);
             
-            // With no usable tables the cache is never warmed, and every metadata lookup will
-            // throw.
+            // With no usable tables the schema pass is skipped, but the cache is still warmed so
+            // metadata lookups do not throw.
             if (tableColumnDefinitions.Count == 0)
             {
                 _logger.LogWarning("未找到任何表定义，跳过 target schema 验证");
+                await _serviceProvider.GetRequiredService<ITargetMetadataService>().RefreshCacheAsync();
                 return;
             }
 
