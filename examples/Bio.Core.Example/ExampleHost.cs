@@ -1,8 +1,11 @@
 using Bio.Core.Authentication.IRepository;
 using Bio.Core.Authentication.Repository;
 using Bio.Core.Authentication.Service;
+using Bio.Core.FormSetDC;
+using Bio.Core.FormSetDC.Actions;
 using Bio.Core.FormSetDC.V2.Internal;
 using Bio.Models;
+using Bio.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,6 +27,12 @@ public static class ExampleHost
         services.AddSingleton<ITargetDataService, TargetDataService>();
         services.AddSingleton<ITargetMetadataService, TargetMetadataService>();
         services.AddHostedService<TargetSchemaHostedService>();
+
+        services.AddScoped<IFormsetDelegateService, FormsetDelegateService>();
+        services.AddScoped<IFormsetLinkerRuleExecutor, FormsetLinkerRuleExecutor>();
+        services.AddSingleton<IFormsetStaticDataService, FormsetStaticDataService>();
+        services.AddSingleton<IScriptCompiler, RoslynScriptCompiler>();
+        services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
 
         services.AddMemoryCache();
         services.AddSingleton<TokenCacheService>();
