@@ -5,6 +5,7 @@ using Bio.Core.FormSetDC;
 using Bio.Core.FormSetDC.Actions;
 using Bio.Core.FormSetDC.V2.Internal;
 using Bio.Core.Permission;
+using Bio.Core.Services;
 using Bio.Models;
 using Bio.Services;
 using Microsoft.EntityFrameworkCore;
@@ -29,12 +30,6 @@ public static class ExampleHost
         services.AddSingleton<ITargetMetadataService, TargetMetadataService>();
         services.AddHostedService<TargetSchemaHostedService>();
 
-        services.AddScoped<IFormsetDelegateService, FormsetDelegateService>();
-        services.AddScoped<IFormsetLinkerRuleExecutor, FormsetLinkerRuleExecutor>();
-        services.AddSingleton<IFormsetStaticDataService, FormsetStaticDataService>();
-        services.AddSingleton<IScriptCompiler, RoslynScriptCompiler>();
-        services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
-
         services.AddMemoryCache();
         services.AddSingleton<TokenCacheService>();
         services.AddSingleton<RefreshTokenRepository>();
@@ -42,7 +37,16 @@ public static class ExampleHost
         services.AddHostedService<EmptyPasswordAuditService>();
 
         services.AddScopedPermissionService();
+
+        // The data-entry engine, as AddFormsetServices registers it
+        services.AddSingleton<IStaticDataService, StaticDataService>();
+        services.AddScoped<IFormsetDelegateService, FormsetDelegateService>();
+        services.AddScoped<IFormsetDataboxService, FormsetDataboxService>();
+        services.AddScoped<IFormsetLinkerRuleExecutor, FormsetLinkerRuleExecutor>();
+        services.AddSingleton<IFormsetStaticDataService, FormsetStaticDataService>();
+        services.AddSingleton<IScriptCompiler, RoslynScriptCompiler>();
         services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
+        services.AddScoped<FormSetServiceFactory>();
         return services;
     }
 

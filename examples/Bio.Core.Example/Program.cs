@@ -1,4 +1,5 @@
 using Bio.Core.Example;
+using Bio.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -7,4 +8,5 @@ builder.Services.AddBioCore(builder.Configuration);
 
 using var host = builder.Build();
 await ExampleHost.EnsureSchemaAsync(host.Services);
+await host.Services.GetRequiredService<IStaticDataService>().PreloadAllDataAsync();
 await host.RunAsync();

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Bio.Core.FormSetDC.Actions;
+using Bio.Core.FormSetDC.V2.Internal;
 using Bio.Core.Services;
 using Bio.Models;
 using Microsoft.EntityFrameworkCore;
@@ -63,6 +64,8 @@ public class FormsetService : IFormsetService
             ?? throw new InvalidOperationException($"静态数据中未找到患者事件 {PatientEventID} 的表单集 {PatientEvent.form_set_id}");
 
         _dataObject = await _databoxService.CreateDataObject(PatientEvent, FormSet, RaisePerformanceMetrics);
+        await RunRulesAsync(GetRules());
+        _dataObject.ClearQuestionValueChanges();
         await _databoxService.RefreshFormCompletedPercent(_dataObject, FormSet, RaisePerformanceMetrics);
 
         RaisePerformanceMetrics(new FormsetPerformanceMetrics
@@ -82,6 +85,8 @@ public class FormsetService : IFormsetService
     public async Task<Guid> AddSubCard(Guid cardId)
     {
         var subCardId = await _databoxService.AddSubCard(_dataObject, cardId);
+        _dataObject.ClearQuestionValueChanges();
+        await RunRulesAsync(GetRulesPublishedBy(new[] { cardId }));
         await AfterChangeAsync();
         return subCardId;
     }
@@ -89,6 +94,8 @@ public class FormsetService : IFormsetService
     public async Task DeleteSubCard(Guid cardId, Guid subCardId)
     {
         await _databoxService.DeleteSubCard(_dataObject, cardId, subCardId);
+        _dataObject.ClearQuestionValueChanges();
+        await RunRulesAsync(GetRulesPublishedBy(new[] { cardId }));
         await AfterChangeAsync();
     }
 
@@ -100,6 +107,8 @@ public class FormsetService : IFormsetService
         _dataObject.TryGetQuestionAnswer(key, out var oldValue);
         await _databoxService.SetQuestionAnswer(_dataObject, key, value!);
         _dataObject.RecordQuestionValueChange(key, oldValue, value);
+        if (triggerRules)
+            await RunRulesAsync(GetRulesPublishedBy(new[] { question.id, question.card_id }));
         await AfterChangeAsync();
     }
 
@@ -219,6 +228,115 @@ public class FormsetService : IFormsetService
     public List<string> GetDataLoadingWarnings() => _dataObject.DataLoadingWarnings.ToList();
 
     public ValueTask DisposeAsync() => _serviceScope.DisposeAsync();
+
+    /// <summary>
+    /// 表单集的联动规则（按 priority 升序）；PACS_CALCULATION 规则经 PacsCalculationRuleSupport 手动执行，不在此列
+    /// </summary>
+    private List<form_linker_rule> GetRules()
+        => (_staticDataService.LinkerRules.GetValueOrDefault(FormSet.id) ?? new List<form_linker_rule>())
+            .Where(r => !string.Equals(r.action_function, PacsCalculationRuleSupport.ActionFunction, StringComparison.OrdinalIgnoreCase))
+            .ToList();
+
+    private List<form_linker_rule> GetRulesPublishedBy(IReadOnlyCollection<Guid> objectIds)
+        => GetRules().Where(r => r.publish_obj_id?.Any(objectIds.Contains) == true).ToList();
+
+    /// <summary>
+    /// 依次执行规则并应用其变化；规则改动的答案再触发以其为发布对象的规则，直到没有新的变化
+    /// （每条规则在一次级联中最多执行 MaxRuleRunsPerCascade 次）
+    /// </summary>
+    private async Task RunRulesAsync(List<form_linker_rule> rules)
+    {
+        const int MaxRuleRunsPerCascade = 10;
+        var stopwatch = Stopwatch.StartNew();
+        var startTime = DateTime.Now;
+        var runs = new Dictionary<Guid, int>();
+        var executed = 0;
+        while (rules.Count > 0)
+        {
+            var changedObjectIds = new HashSet<Guid>();
+            foreach (var rule in rules)
+            {
+                if ((runs[rule.id] = runs.GetValueOrDefault(rule.id) + 1) > MaxRuleRunsPerCascade)
+                {
+                    _logger.LogWarning("联动规则 {RuleId} 在一次级联中执行超过 {Max} 次，停止级联", rule.id, MaxRuleRunsPerCascade);
+                    continue;
+                }
+                executed++;
+                var changes = await _linkerRuleExecutor.ExecuteRuleAsync(_dataObject, rule);
+                if (changes != null)
+                    changedObjectIds.UnionWith(await ApplyChangesAsync(changes));
+            }
+            rules = GetRulesPublishedBy(changedObjectIds);
+        }
+
+        RaisePerformanceMetrics(new FormsetPerformanceMetrics
+        {
+            OperationType = PerformanceOperationType.RulesExecution,
+            TotalDurationMs = stopwatch.ElapsedMilliseconds,
+            ServerDurationMs = stopwatch.ElapsedMilliseconds,
+            StartTime = startTime,
+            EndTime = DateTime.Now,
+            AdditionalMetrics = { ["RuleCount"] = executed }
+        });
+    }
+
+    /// <summary>
+    /// 把规则返回的变化应用到数据盒子并保存，返回答案被改动的题目与增删实例的卡片
+    /// </summary>
+    private async Task<HashSet<Guid>> ApplyChangesAsync(DataboxChanges changes)
+    {
+        var changedObjectIds = new HashSet<Guid>();
+        foreach (var (key, value) in changes.AnswerChanges)
+        {
+            if (!_dataObject.TryGetQuestionAnswer(key, out var oldValue)) continue;
+            if (await _databoxService.SetQuestionAnswer(_dataObject, key, value!))
+            {
+                _dataObject.RecordQuestionValueChange(key, oldValue, value);
+                changedObjectIds.Add(key.QuestionId);
+                changedObjectIds.Add(key.CardId);
+            }
+        }
+        foreach (var (cardId, visible) in changes.CardVisibilityChanges)
+            _dataObject.SetCardVisibility(cardId, visible);
+        foreach (var ((cardId, subCardId), visible) in changes.ScopedCardVisibilityChanges)
+            _dataObject.ScopedCardVisibleStatus[(cardId, subCardId)] = visible;
+        foreach (var (key, visible) in changes.QuestionVisibilityChanges)
+            _dataObject.SetQuestionVisibility(key, visible);
+        foreach (var (key, config) in changes.QuestionConfigChanges)
+            _dataObject.SetQuestionConfig(key, config);
+        foreach (var (key, options) in changes.OptionVisibilityChanges)
+            _dataObject.SetQuestionVisibleOptions(key, options);
+
+        if (changes.LinkedSubCardChanges.Count > 0)
+        {
+            var targetDataService = _serviceScope.ServiceProvider.GetRequiredService<ITargetDataService>();
+            foreach (var ((cardId, subCardId), linkedSubCardId) in changes.LinkedSubCardChanges)
+            {
+                _dataObject.SetLinkedSubCard(subCardId, linkedSubCardId);
+                var card = FormSet.form_card.FirstOrDefault(c => c.id == cardId);
+                foreach (var tableName in card?.form_question.Select(q => q.table_name).Distinct() ?? Enumerable.Empty<string>())
+                {
+                    if (await targetDataService.QueryRowIdAsync(tableName, PatientEventID, cardId, subCardId) is Guid rowId)
+                        await targetDataService.UpdateColumnAsync(tableName, rowId, "linked_card_sub_id", linkedSubCardId!);
+                }
+            }
+        }
+
+        foreach (var (cardId, subCardId) in changes.SubCardDeleteChanges)
+        {
+            if (!_dataObject.GetAllSubCardIdList(cardId).Contains(subCardId)) continue;
+            await _databoxService.DeleteSubCard(_dataObject, cardId, subCardId);
+            changedObjectIds.Add(cardId);
+        }
+
+        var consumableDataService = _serviceScope.ServiceProvider.GetService<IConsumableDataService>();
+        if (consumableDataService != null)
+        {
+            foreach (var (questionId, subCardId) in changes.ConsumableUsageClearChanges)
+                await consumableDataService.DeleteUsageAsync(PatientEventID, questionId, subCardId);
+        }
+        return changedObjectIds;
+    }
 
     private async Task AfterChangeAsync()
     {

@@ -19,17 +19,17 @@ namespace Bio.Core.FormSetDC.Actions
         }
 
         /// <summary>
-        /// 处理 DisplayHidden.DH_1_1 规则
-        /// (1 对 1 的显示或隐藏)
+        /// 处理 DisplayHidden.DH_11 规则
+        /// (1 对 1 的显示或隐藏，即只有一个订阅者的 DH_1N)
         /// </summary>
         public DataboxChanges? DH_11(IReadonlyFormsetDatabox dataObject, form_linker_rule linkerRule)
         {
             _logger.LogInformation("DisplayHidden: {ruleId}", linkerRule.id);
-            return null;
+            return DH_1N(dataObject, linkerRule);
         }
 
         /// <summary>
-        /// 处理 DisplayHidden.DH_1_N 规则
+        /// 处理 DisplayHidden.DH_1N 规则
         /// (1 对 N 的显示或隐藏)
         /// 发布者只有一个，订阅者可以有多个，每个订阅者对应一个条件
         /// </summary>
@@ -292,7 +292,7 @@ namespace Bio.Core.FormSetDC.Actions
         }
 
         /// <summary>
-        /// 处理 DisplayHidden.DH_N_1 规则
+        /// 处理 DisplayHidden.DH_N1 规则
         /// (N 对 1 的显示或隐藏)
         /// 发布者可以有多个，订阅者只有一个
         /// </summary>
