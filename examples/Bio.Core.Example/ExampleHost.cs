@@ -1,11 +1,14 @@
 using Bio.Core.Authentication.IRepository;
 using Bio.Core.Authentication.Repository;
 using Bio.Core.Authentication.Service;
+using Bio.Core.Example.Stubs;
 using Bio.Core.FormSetDC.V2.Internal;
+using Bio.Core.Services;
 using Bio.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace Bio.Core.Example;
 
@@ -30,6 +33,15 @@ public static class ExampleHost
         services.AddSingleton<RefreshTokenRepository>();
         services.AddSingleton<IRefreshTokenRepository, CachedRefreshTokenRepository>();
         services.AddHostedService<EmptyPasswordAuditService>();
+
+        // Form designer: cards and questions, card export and import, form-set structure templates
+        services.AddScoped<IJSRuntime, FileDownloadJsRuntime>();
+        services.AddScoped<ICardService, Bio.Core.FormSetDC.CardService>();
+        services.AddScoped<IBasicCardService, BasicCardService>();
+        services.AddScoped<CardImportService>();
+        services.AddScoped<CardExportService>();
+        services.AddScoped<IFormsetStructureExportService, FormsetStructureExportService>();
+        services.AddScoped<IFormsetStructureImportService, FormsetStructureImportService>();
         return services;
     }
 

@@ -587,7 +587,7 @@ namespace Bio.Core.FormSetDC
                         priority = ruleJson.TryGetProperty("priority", out var priority) ? priority.GetInt32() : 0,
                         publish_obj_id = newPublishQuestionIds,
                         subscribe_obj_id = newSubscribeQuestionIds,
-                        parameters = ruleJson.TryGetProperty("parameters", out var parameters) ? parameters.GetRawText() : null,
+                        parameters = ruleJson.TryGetProperty("parameters", out var parameters) ? (parameters.ValueKind == JsonValueKind.String ? parameters.GetString() : parameters.GetRawText()) : null,
                         created_at = DateTime.Now,
                         updated_at = DateTime.Now
                     };

@@ -971,6 +971,7 @@ namespace Bio.Core.FormSetDC
             {
                 // 递归删除子卡片和问题(注意要使用输入的事务)
                 await DeleteCardRecursivelyAsync(context, card, transactionManager.GetTransaction());
+                await context.SaveChangesAsync();
 
                 // 提交事务
                 await transactionManager.CommitAsync();

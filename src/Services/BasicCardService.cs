@@ -83,7 +83,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
         {
             // 查找页面中最后一个卡片
             var lastCard = await context.form_card
-                .Where(c => c.form_id == form.id && c.next_uid == null)
+                .Where(c => c.form_id == form.id && c.parent_id == null && c.next_uid == null)
                 .FirstOrDefaultAsync();
                 
             // An empty form gives a null tail, so the new card becomes the head and the tail at
@@ -105,7 +105,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
             }
             
             // 添加新卡片
-            context.form_card.Add(card);
+            await AddOrUpdateAsync(context, card);
             await context.SaveChangesAsync();
 
         }, $"添加卡片 {card.id} 到表单 {form.id}");
@@ -137,7 +137,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                 card.parent_id = parentCard.id;
                 lastLinkedListItemInCard.next_uid = card.id;
                 // 添加新卡片
-                context.form_card.Add(card);
+                await AddOrUpdateAsync(context, card);
                 context.form_card.Update(lastLinkedListItemInCard);
                 await context.SaveChangesAsync();
             }
@@ -154,7 +154,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                     card.next_uid = null;
                     card.parent_id = parentCard.id;
                     // 添加新卡片
-                    context.form_card.Add(card);
+                    await AddOrUpdateAsync(context, card);
                     await context.SaveChangesAsync();
                 }
                 else
@@ -165,7 +165,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                     card.parent_id = parentCard.id;
                     finalLinkedListQuestion.next_uid = card.id;
                     // 添加新卡片
-                    context.form_card.Add(card);
+                    await AddOrUpdateAsync(context, card);
                     context.form_question.Update(finalLinkedListQuestion);
                     await context.SaveChangesAsync();
                 }
@@ -197,7 +197,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                 question.next_uid = null;
                 question.card_id = card.id;
                 finalLinkedListItemInCard.next_uid = question.id;
-                context.form_question.Add(question);
+                await AddOrUpdateAsync(context, question);
                 context.form_question.Update(finalLinkedListItemInCard);
                 await context.SaveChangesAsync();
             }
@@ -215,7 +215,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                     question.next_uid = null;
                     question.card_id = card.id;
                     finalLinkedListCardInCard.next_uid = question.id;
-                    context.form_question.Add(question);
+                    await AddOrUpdateAsync(context, question);
                     context.form_card.Update(finalLinkedListCardInCard);
                     await context.SaveChangesAsync();
                 }
@@ -225,7 +225,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                     question.pre_uid = null;
                     question.next_uid = null;
                     question.card_id = card.id;
-                    context.form_question.Add(question);
+                    await AddOrUpdateAsync(context, question);
                     await context.SaveChangesAsync();
                 }
             }
@@ -294,6 +294,18 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
         
         return newQuestion;
     }
+
+    /// <summary>
+    /// 新卡片插入；移动时卡片已在库中（从原链表断开已单独保存），则更新它
+    /// </summary>
+    private static async Task AddOrUpdateAsync(CubeDbContext context, form_card card) =>
+        context.Entry(card).State = await context.form_card.AnyAsync(c => c.id == card.id) ? EntityState.Modified : EntityState.Added;
+
+    /// <summary>
+    /// 新问题插入；移动时问题已在库中，则更新它
+    /// </summary>
+    private static async Task AddOrUpdateAsync(CubeDbContext context, form_question question) =>
+        context.Entry(question).State = await context.form_question.AnyAsync(q => q.id == question.id) ? EntityState.Modified : EntityState.Added;
 
 #endregion
 

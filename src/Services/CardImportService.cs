@@ -554,7 +554,7 @@ namespace Bio.Core.Services
                         priority = ruleJson.TryGetProperty("priority", out var priorityEl) ? priorityEl.GetInt32() : 0,
                         publish_obj_id = newPublishQuestionIds,
                         subscribe_obj_id = newSubscribeQuestionIds,
-                        parameters = ruleJson.TryGetProperty("parameters", out var paramsEl) ? paramsEl.GetRawText() : null,
+                        parameters = ruleJson.TryGetProperty("parameters", out var paramsEl) ? (paramsEl.ValueKind == JsonValueKind.String ? paramsEl.GetString() : paramsEl.GetRawText()) : null,
                         created_at = DateTime.Now,
                         updated_at = DateTime.Now
                     };

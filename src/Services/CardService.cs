@@ -339,7 +339,7 @@ public class CardService
         targetForm ??= card.form;
 
         // 检查循环依赖
-        if (targetParentCard != null && await IsCardChildOfAsync(context, targetParentCard.id, card.id))
+        if (targetParentCard != null && await IsCardChildOfAsync(context, card.id, targetParentCard.id))
         {
             result.Message = $"不能将卡片移动到其子卡片中，这会导致循环依赖: {card.name}({card.id}) -> {targetParentCard.name}({targetParentCard.id})";
             _logger.LogError(result.Message);

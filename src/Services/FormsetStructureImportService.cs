@@ -63,7 +63,7 @@ namespace Bio.Core.Services
 
             if (!formsetExists)
             {
-                result.AddError($"ID为 {formsetId} 的表单集在数据库中不存在。");
+                result.AddWarning($"ID为 {formsetId} 的表单集在数据库中不存在，导入时将创建。");
             }
 
             return result;
@@ -374,7 +374,7 @@ namespace Bio.Core.Services
                                     // 对于其他类型，尝试通用转换
                                     var stringValue = jsonElement.ToString();
                                     if(string.IsNullOrEmpty(stringValue)) continue;
-                                    value = Convert.ChangeType(stringValue, propertyInfo.PropertyType);
+                                    value = Convert.ChangeType(stringValue, Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType, System.Globalization.CultureInfo.InvariantCulture);
                                     break;
                             }
                         }

@@ -26,7 +26,8 @@ internal class TransactionManager : IAsyncDisposable
         }
         else
         {
-            _transaction = null;
+            // Its own transaction begins here, so all the work done before CommitAsync is inside it.
+            _transaction = context.Database.BeginTransaction();
             _isExternalTransaction = false;
         }
     }
@@ -45,8 +46,8 @@ internal class TransactionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// Starts a transaction first when none exists, so a commit always has one to end; when the
-    /// caller supplied the transaction, nothing is committed here and the caller owns it.
+    /// Commits the transaction begun at construction; when the caller supplied the transaction,
+    /// nothing is committed here and the caller owns it.
     /// </summary>
     public async Task CommitAsync()
     {
