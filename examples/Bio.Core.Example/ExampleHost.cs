@@ -4,6 +4,7 @@ using Bio.Core.Authentication.Service;
 using Bio.Core.FormSetDC;
 using Bio.Core.FormSetDC.Actions;
 using Bio.Core.FormSetDC.V2.Internal;
+using Bio.Core.Example.Stubs;
 using Bio.Core.Permission;
 using Bio.Core.Services;
 using Bio.Models;
@@ -11,6 +12,7 @@ using Bio.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace Bio.Core.Example;
 
@@ -47,6 +49,15 @@ public static class ExampleHost
         services.AddSingleton<IScriptCompiler, RoslynScriptCompiler>();
         services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
         services.AddScoped<FormSetServiceFactory>();
+
+        // Form designer: cards and questions, card export and import, form-set structure templates
+        services.AddScoped<IJSRuntime, FileDownloadJsRuntime>();
+        services.AddScoped<ICardService, Bio.Core.FormSetDC.CardService>();
+        services.AddScoped<IBasicCardService, BasicCardService>();
+        services.AddScoped<Bio.Core.Services.CardImportService>();
+        services.AddScoped<CardExportService>();
+        services.AddScoped<IFormsetStructureExportService, FormsetStructureExportService>();
+        services.AddScoped<IFormsetStructureImportService, FormsetStructureImportService>();
         return services;
     }
 
