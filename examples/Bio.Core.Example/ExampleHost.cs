@@ -47,6 +47,10 @@ public static class ExampleHost
         services.AddSingleton<IScriptCompiler, RoslynScriptCompiler>();
         services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
         services.AddScoped<FormSetServiceFactory>();
+        services.AddScoped<IFormsetEventFilterService, FormsetEventFilterService>();
+        services.AddScoped<IFormsetBatchReaderService, FormsetBatchReaderService>();
+        services.AddScoped<IFormsetExportService, FormsetExportService>();
+        services.AddScoped<IFormsetImportService, FormsetImportService>();
         return services;
     }
 

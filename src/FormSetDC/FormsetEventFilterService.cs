@@ -88,7 +88,7 @@ public class FormsetEventFilterService : IFormsetEventFilterService
                 // Each non-repeat filter adds its own join with a fresh alias (t0, t1, ...), even
                 // when the same table is used twice. The table is narrowed to this form set and
                 // card.
-                joinClauses.Add($"JOIN target.{mapping.TableName} {alias} ON {alias}.patient_event_id = pe.id AND {alias}.formset_id = @formSetId AND {alias}.card_id = @{alias}_card");
+                joinClauses.Add($"JOIN target.{mapping.TableName} {alias} ON {alias}.patient_event_id = pe.id AND {alias}.form_set_id = @formSetId AND {alias}.card_id = @{alias}_card");
                 parameters.Add(new NpgsqlParameter($"{alias}_card", mapping.CardId));
                 whereClauses.Add(BuildColumnPredicate(alias, mapping.ColumnName, filter, parameters));
             }
@@ -171,7 +171,7 @@ public class FormsetEventFilterService : IFormsetEventFilterService
         var predicates = new List<string>
         {
             $"{alias}.patient_event_id = pe.id",
-            $"{alias}.formset_id = @formSetId",
+            $"{alias}.form_set_id = @formSetId",
             $"{alias}.card_id = @{alias}_card"
         };
 
