@@ -2,13 +2,10 @@ using Bio.Core.Authentication.IRepository;
 using Bio.Core.Authentication.Repository;
 using Bio.Core.Authentication.Service;
 using Bio.Core.FormSetDC;
-using Bio.Core.FormSetDC.Actions;
-using Bio.Core.FormSetDC.V2.Internal;
 using Bio.Core.Example.Stubs;
 using Bio.Core.Permission;
 using Bio.Core.Services;
 using Bio.Models;
-using Bio.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -27,11 +24,6 @@ public static class ExampleHost
         services.AddDbContextFactory<CubeDbContext>(options => options.UseNpgsql(connectionString));
         services.AddScoped(sp => sp.GetRequiredService<IDbContextFactory<CubeDbContext>>().CreateDbContext());
 
-        services.AddSingleton<ITargetSchemaService, TargetSchemaService>();
-        services.AddSingleton<ITargetDataService, TargetDataService>();
-        services.AddSingleton<ITargetMetadataService, TargetMetadataService>();
-        services.AddHostedService<TargetSchemaHostedService>();
-
         services.AddMemoryCache();
         services.AddSingleton<TokenCacheService>();
         services.AddSingleton<RefreshTokenRepository>();
@@ -40,24 +32,15 @@ public static class ExampleHost
 
         services.AddScopedPermissionService();
 
-        // The data-entry engine, as AddFormsetServices registers it
-        services.AddSingleton<IStaticDataService, StaticDataService>();
-        services.AddScoped<IFormsetDelegateService, FormsetDelegateService>();
-        services.AddScoped<IFormsetDataboxService, FormsetDataboxService>();
-        services.AddScoped<IFormsetLinkerRuleExecutor, FormsetLinkerRuleExecutor>();
-        services.AddSingleton<IFormsetStaticDataService, FormsetStaticDataService>();
-        services.AddSingleton<IScriptCompiler, RoslynScriptCompiler>();
-        services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
-        services.AddScoped<FormSetServiceFactory>();
+        // The data-entry engine with its target tables, batch reads, filters, export and import
+        services.AddFormsetServices();
 
-        // Form designer: cards and questions, card export and import, form-set structure templates
+        // Form designer: cards and questions, card export and import (the structure templates come with AddFormsetServices)
         services.AddScoped<IJSRuntime, FileDownloadJsRuntime>();
         services.AddScoped<ICardService, Bio.Core.FormSetDC.CardService>();
         services.AddScoped<IBasicCardService, BasicCardService>();
         services.AddScoped<Bio.Core.Services.CardImportService>();
         services.AddScoped<CardExportService>();
-        services.AddScoped<IFormsetStructureExportService, FormsetStructureExportService>();
-        services.AddScoped<IFormsetStructureImportService, FormsetStructureImportService>();
         return services;
     }
 

@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Bio.Services;
 using Bio.Core.Services;
 using Bio.Core.FormSetDC.Actions;
+using Bio.Core.FormSetDC.V2.Internal;
 
 namespace Bio.Core.FormSetDC
 {
@@ -19,6 +20,13 @@ namespace Bio.Core.FormSetDC
         {
             // Register memory cache for static data service
             services.AddMemoryCache();
+            services.AddSingleton<IStaticDataService, StaticDataService>();
+
+            // Target wide tables: created or extended at start, then read and written by the services below
+            services.AddSingleton<ITargetSchemaService, TargetSchemaService>();
+            services.AddSingleton<ITargetDataService, TargetDataService>();
+            services.AddSingleton<ITargetMetadataService, TargetMetadataService>();
+            services.AddHostedService<TargetSchemaHostedService>();
 
             // Register DataBox services as scoped (per request)
             services.AddScoped<IFormsetDelegateService, FormsetDelegateService>();
