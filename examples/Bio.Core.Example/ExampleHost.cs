@@ -46,6 +46,7 @@ public static class ExampleHost
         services.AddSingleton<IFormsetStaticDataService, FormsetStaticDataService>();
         services.AddSingleton<IScriptCompiler, RoslynScriptCompiler>();
         services.AddScoped<IPatientBasicInfoFieldService, PatientBasicInfoFieldService>();
+        services.AddScoped<IHealthGadgetsService, HealthGadgetsService>();
         services.AddScoped<FormSetServiceFactory>();
         return services;
     }

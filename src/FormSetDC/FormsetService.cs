@@ -86,7 +86,9 @@ public class FormsetService : IFormsetService
     {
         var subCardId = await _databoxService.AddSubCard(_dataObject, cardId);
         _dataObject.ClearQuestionValueChanges();
-        await RunRulesAsync(GetRulesPublishedBy(new[] { cardId }));
+        // 新实例的题目尚无规则结果（可见性、选项、计算值）：执行发布或订阅该卡片及其题目的规则
+        var cardObjectIds = FormSet.form_card.Where(c => c.id == cardId).SelectMany(c => c.form_question).Select(q => q.id).Append(cardId).ToList();
+        await RunRulesAsync(GetRulesFor(cardObjectIds, cardObjectIds));
         await AfterChangeAsync();
         return subCardId;
     }
@@ -95,7 +97,7 @@ public class FormsetService : IFormsetService
     {
         await _databoxService.DeleteSubCard(_dataObject, cardId, subCardId);
         _dataObject.ClearQuestionValueChanges();
-        await RunRulesAsync(GetRulesPublishedBy(new[] { cardId }));
+        await RunRulesAsync(GetRulesFor(new[] { cardId }));
         await AfterChangeAsync();
     }
 
@@ -107,8 +109,10 @@ public class FormsetService : IFormsetService
         _dataObject.TryGetQuestionAnswer(key, out var oldValue);
         await _databoxService.SetQuestionAnswer(_dataObject, key, value!);
         _dataObject.RecordQuestionValueChange(key, oldValue, value);
+        // 引用规则按订阅者所选的文本关联来源行：订阅该题的引用规则也执行
         if (triggerRules)
-            await RunRulesAsync(GetRulesPublishedBy(new[] { question.id, question.card_id }));
+            await RunRulesAsync(GetRulesFor(new[] { question.id, question.card_id }, new[] { question.id },
+                r => r.action_function?.StartsWith("Reference.", StringComparison.OrdinalIgnoreCase) == true));
         await AfterChangeAsync();
     }
 
@@ -237,11 +241,15 @@ public class FormsetService : IFormsetService
             .Where(r => !string.Equals(r.action_function, PacsCalculationRuleSupport.ActionFunction, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-    private List<form_linker_rule> GetRulesPublishedBy(IReadOnlyCollection<Guid> objectIds)
-        => GetRules().Where(r => r.publish_obj_id?.Any(objectIds.Contains) == true).ToList();
+    /// <summary>
+    /// 发布对象含 publishedIds 之一的规则，以及订阅对象含 subscribedIds 之一（且满足 subscriberRule）的规则，按 priority 顺序
+    /// </summary>
+    private List<form_linker_rule> GetRulesFor(IReadOnlyCollection<Guid> publishedIds, IReadOnlyCollection<Guid>? subscribedIds = null, Func<form_linker_rule, bool>? subscriberRule = null)
+        => GetRules().Where(r => r.publish_obj_id?.Any(publishedIds.Contains) == true
+            || (subscribedIds != null && (subscriberRule?.Invoke(r) ?? true) && r.subscribe_obj_id?.Any(subscribedIds.Contains) == true)).ToList();
 
     /// <summary>
-    /// 依次执行规则并应用其变化；规则改动的答案再触发以其为发布对象的规则，直到没有新的变化
+    /// 依次执行规则并应用其变化；规则改动的答案与题目可见性再触发以其为发布对象的规则，直到没有新的变化
     /// （每条规则在一次级联中最多执行 MaxRuleRunsPerCascade 次）
     /// </summary>
     private async Task RunRulesAsync(List<form_linker_rule> rules)
@@ -266,7 +274,7 @@ public class FormsetService : IFormsetService
                 if (changes != null)
                     changedObjectIds.UnionWith(await ApplyChangesAsync(changes));
             }
-            rules = GetRulesPublishedBy(changedObjectIds);
+            rules = GetRulesFor(changedObjectIds);
         }
 
         RaisePerformanceMetrics(new FormsetPerformanceMetrics
@@ -281,7 +289,7 @@ public class FormsetService : IFormsetService
     }
 
     /// <summary>
-    /// 把规则返回的变化应用到数据盒子并保存，返回答案被改动的题目与增删实例的卡片
+    /// 把规则返回的变化应用到数据盒子并保存，返回答案或可见性被改动的题目与增删实例的卡片
     /// </summary>
     private async Task<HashSet<Guid>> ApplyChangesAsync(DataboxChanges changes)
     {
@@ -301,7 +309,12 @@ public class FormsetService : IFormsetService
         foreach (var ((cardId, subCardId), visible) in changes.ScopedCardVisibilityChanges)
             _dataObject.ScopedCardVisibleStatus[(cardId, subCardId)] = visible;
         foreach (var (key, visible) in changes.QuestionVisibilityChanges)
+        {
+            // 显示隐藏规则只在发布者可见时显示订阅者，隐藏要沿规则链传下去
+            if (_dataObject.TryGetQuestionVisibility(key, out var wasVisible) && wasVisible != visible)
+                changedObjectIds.Add(key.QuestionId);
             _dataObject.SetQuestionVisibility(key, visible);
+        }
         foreach (var (key, config) in changes.QuestionConfigChanges)
             _dataObject.SetQuestionConfig(key, config);
         foreach (var (key, options) in changes.OptionVisibilityChanges)

@@ -7,8 +7,10 @@ namespace Bio.Core.Tests;
 
 /// <summary>
 /// A form set of two forms as the designer stores it: form "基线" holds a plain card (tb_base) and a
-/// hidden card, form "用药" a repeating ("multiple") card (tb_drug); one patient event. The host is
-/// started (target tables created) and the static data preloaded, as the example's start does.
+/// hidden card, form "用药" a repeating ("multiple") card (tb_drug); one patient event. With events, a
+/// third form "不良反应" is the drug card's related form: its repeating card (tb_event: drug_ref, site)
+/// has its rows under the drug rows. Height, weight and BMI carry the ids HealthGadgetsHandler knows.
+/// The host is started (target tables created) and the static data preloaded, as the example's start does.
 /// </summary>
 public sealed class FormsetTestData : IAsyncDisposable
 {
@@ -16,8 +18,15 @@ public sealed class FormsetTestData : IAsyncDisposable
     private static readonly Dictionary<string, string> Types = new()
     {
         ["height"] = "数值", ["weight"] = "数值", ["bmi"] = "数值", ["total"] = "数值", ["dose"] = "数值",
-        ["symptom"] = "选择", ["copy"] = "选择", ["visit_date"] = "日期"
+        ["symptom"] = "选择", ["copy"] = "选择", ["visit_date"] = "日期", ["drug_ref"] = "选择", ["site"] = "图片点选"
     };
+    private static readonly Dictionary<string, Guid> FixedIds = new()
+    {
+        ["height"] = Guid.Parse("58066c93-943d-4600-8918-822eb3121723"),
+        ["weight"] = Guid.Parse("c02c32b8-b0c6-4e35-bd71-822f1c88480d"),
+        ["bmi"] = Guid.Parse("9a58cb2b-09d9-4d64-af27-822f3b7ca3ed")
+    };
+    private readonly List<object> _entities = new();
 
     public TestHost Host { get; private set; } = null!;
     public form_form_set FormSet { get; } = new() { id = Guid.NewGuid(), name = "随访表单集" };
@@ -26,14 +35,21 @@ public sealed class FormsetTestData : IAsyncDisposable
     public form_card PlainCard { get; private set; } = null!;
     public form_card HiddenCard { get; private set; } = null!;
     public form_card RepeatCard { get; private set; } = null!;
+    public form_card EventCard { get; private set; } = null!;
     public Dictionary<string, form_question> Q { get; } = new();
     public patient Patient { get; } = new() { id = Guid.NewGuid(), unique_id = Guid.NewGuid(), name = "张三" };
     public patient_event Event { get; private set; } = null!;
 
-    public static async Task<FormsetTestData> CreateAsync(params form_linker_rule[] rules)
+    public static Task<FormsetTestData> CreateAsync(params form_linker_rule[] rules) => CreateAsync(_ => rules);
+
+    /// <summary>
+    /// The rules are built from the data before it is stored, so they (and changes to its entities) are stored with it.
+    /// </summary>
+    public static async Task<FormsetTestData> CreateAsync(Func<FormsetTestData, IEnumerable<form_linker_rule>> rules, bool events = false)
     {
         var data = new FormsetTestData { Host = await TestHost.CreateAsync() };
-        await data.SeedAsync(rules);
+        data.Build(events);
+        await data.StoreAsync(rules(data));
         return data;
     }
 
@@ -49,7 +65,7 @@ public sealed class FormsetTestData : IAsyncDisposable
     public Task<List<string>> RowsAsync(string table, string column)
         => Host.QueryStringsAsync($"SELECT {column} FROM target.{table} WHERE patient_event_id = '{Event.id}' ORDER BY created_at, id");
 
-    private async Task SeedAsync(form_linker_rule[] rules)
+    private void Build(bool events)
     {
         var baseTable = Table("tb_base");
         var drugTable = Table("tb_drug");
@@ -69,18 +85,25 @@ public sealed class FormsetTestData : IAsyncDisposable
         foreach (var list in new[] { plainQuestions, drugQuestions })
             Chain(list, (q, p) => q.pre_uid = p, (q, n) => q.next_uid = n);
         Event = new patient_event { id = Guid.NewGuid(), patient_id = Patient.id, form_set_id = FormSet.id };
+        _entities.AddRange(new object[] { baseTable, drugTable, FormSet, FormA, FormB, PlainCard, HiddenCard, RepeatCard, Patient, Event });
+        _entities.AddRange(columns.Concat<object>(plainQuestions).Concat(drugQuestions).Append(noteQuestion));
+        if (!events) return;
 
+        var eventTable = Table("tb_event");
+        var formC = Form("不良反应", 3);
+        RepeatCard.related_form_id = formC.id;
+        EventCard = Card(formC, "不良反应记录", "multiple");
+        var eventColumns = new[] { Column(eventTable, "drug_ref", 1), Column(eventTable, "site", 2) };
+        _entities.AddRange(new object[] { eventTable, formC, EventCard });
+        _entities.AddRange(eventColumns.Concat<object>(eventColumns.Select(c => Question(EventCard, c, eventTable))));
+    }
+
+    private async Task StoreAsync(IEnumerable<form_linker_rule> rules)
+    {
         await using (var db = Host.CreateDbContext())
         {
-            db.table_definition.AddRange(baseTable, drugTable);
-            db.column_definition.AddRange(columns);
-            db.form_form_set.Add(FormSet);
-            db.form_form.AddRange(FormA, FormB);
-            db.form_card.AddRange(PlainCard, HiddenCard, RepeatCard);
-            db.form_question.AddRange(plainQuestions.Concat(drugQuestions).Append(noteQuestion));
+            db.AddRange(_entities);
             db.form_linker_rule.AddRange(rules);
-            db.patient.Add(Patient);
-            db.patient_event.Add(Event);
             await db.SaveChangesAsync();
         }
         await Host.Host.StartAsync();
@@ -110,7 +133,7 @@ public sealed class FormsetTestData : IAsyncDisposable
     {
         var question = new form_question
         {
-            id = Guid.NewGuid(), card_id = card.id, display_name = column.unique_name, table_definition_id = table.id,
+            id = FixedIds.GetValueOrDefault(column.unique_name, Guid.NewGuid()), card_id = card.id, display_name = column.unique_name, table_definition_id = table.id,
             table_name = table.unique_name, column_definition_id = column.id, column_name = column.unique_name,
             data_type = column.data_type, select_sorted_option_subset = column.option_set,
             form_id = card.form_id, form_name = card.form_name, form_set_id = FormSet.id, form_set_name = FormSet.name

@@ -35,8 +35,8 @@ public class HealthGadgetsService : IHealthGadgetsService
         ["bmi_value"] = new[]
         {
             (decimal.MinValue, 18.5m, "偏瘦"),
-            (18.5m, 23.9m, "正常"),
-            (24m, 26m, "超重"),
+            (18.5m, 24m, "正常"),
+            (24m, 27m, "超重"),
             (27m, decimal.MaxValue, "肥胖")
         }
     };
@@ -199,9 +199,9 @@ public class HealthGadgetsService : IHealthGadgetsService
             var bmiValue = SafeConvertToDecimal(answer);
             tag.bmi_value = bmiValue;
 
-            // The first range whose inclusive bounds contain the value wins, so 18.5 is
-            // categorised by the first tuple, not the second.
-            var range = ranges.FirstOrDefault(r => bmiValue >= r.min && bmiValue <= r.max);
+            // Each range runs from its min up to, not including, the next range's min, so every
+            // value has a category: 18.5 is 正常 and 23.95 is 正常.
+            var range = ranges.FirstOrDefault(r => bmiValue >= r.min && bmiValue < r.max);
             tag.bmi_result = range.result;
         }
         // 处理预定义选项
