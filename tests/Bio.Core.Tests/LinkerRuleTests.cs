@@ -55,7 +55,7 @@ public class LinkerRuleTests
         {
             d.Rule("Computer.BMI", new[] { d.Q["height"].id, d.Q["weight"].id }, new[] { d.Q["bmi"].id }, null),
             d.Rule("Constant.Calculation", new[] { d.Q["bmi"].id }, new[] { d.Q["total"].id },
-                "{\"type\":\"constant\",\"calculationOperation\":\"multiplication\",\"constantValue\":2}"),
+                "{\"type\":\"constant\",\"steps\":[{\"calculationOperation\":\"multiplication\",\"constantValue\":2},{\"calculationOperation\":\"addition\",\"constantValue\":0.1}]}"),
             d.Rule("Nothing.Here", new[] { d.Q["height"].id }, new[] { d.Q["name"].id }, null),
             d.Rule("NoHandler", new[] { d.Q["height"].id }, new[] { d.Q["name"].id }, null)
         });
@@ -65,16 +65,14 @@ public class LinkerRuleTests
         await service.SetQuestionValue(data.Q["weight"], 70m);
 
         Assert.Equal(22.857m, Math.Round(Assert.IsType<decimal>(service.GetQuestionValue(data.Q["bmi"])), 3));
-        Assert.Equal(45.71m, service.GetQuestionValue(data.Q["total"]));
+        Assert.Equal(45.81m, service.GetQuestionValue(data.Q["total"]));
         Assert.Equal(new[] { "22.8571" }, await data.RowsAsync("tb_base", "bmi"));
-        Assert.Equal(new[] { "45.7100" }, await data.RowsAsync("tb_base", "total"));
+        Assert.Equal(new[] { "45.8100" }, await data.RowsAsync("tb_base", "total"));
         Assert.Equal("李四", service.GetQuestionValue(data.Q["name"]));
         Assert.Contains(data.Host.Logs, line => line.Contains("未找到类: Bio.Core.FormSetDC.Actions.NothingHandler"));
 
-        // ConstantCalculation: steps run in order on decimals; the single step keeps the handler's rounding
+        // the single step keeps the handler's double arithmetic and rounding; a zero divisor is refused
         JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
-        Assert.Equal(30.3m, ConstantCalculation.Calculate(10m, Json(
-            "{\"type\":\"constant\",\"steps\":[{\"calculationOperation\":\"addition\",\"constantValue\":0.1},{\"calculationOperation\":\"multiplication\",\"constantValue\":3}]}")));
         Assert.Equal(3.33m, ConstantCalculation.Calculate("10", Json("{\"type\":\"constant\",\"calculationOperation\":\"division\",\"constantValue\":3}")));
         Assert.Throws<InvalidOperationException>(() => ConstantCalculation.Calculate(10m, Json(
             "{\"type\":\"constant\",\"steps\":[{\"calculationOperation\":\"division\",\"constantValue\":0}]}")));

@@ -23,7 +23,8 @@ namespace Bio.Core.FormSetDC.Actions
 
         /// <summary>
         /// Expects parameters like
-        /// {"type":"constant","calculationOperation":"division","constantValue":3}. Only the first
+        /// {"type":"constant","calculationOperation":"division","constantValue":3}, or several steps
+        /// {"type":"constant","steps":[{"calculationOperation":"addition","constantValue":1},...]}. Only the first
         /// publisher and subscriber ids are used. An empty id list throws, which the general catch
         /// turns into null.
         /// </summary>
@@ -48,32 +49,14 @@ namespace Bio.Core.FormSetDC.Actions
                     return null;
                 }
 
-                // 获取计算运算类型
-                if (!root.TryGetProperty("calculationOperation", out var operationElement))
+                // 单步（calculationOperation、constantValue）或多步（steps）参数由 ConstantCalculation 校验
+                try
                 {
-                    _logger.LogError($"规则 {linkerRule.id}: 参数中未找到calculationOperation字段");
-                    return null;
+                    ConstantCalculation.Validate(root);
                 }
-
-                var operation = operationElement.GetString();
-                if (string.IsNullOrEmpty(operation))
+                catch (InvalidOperationException ex)
                 {
-                    _logger.LogError($"规则 {linkerRule.id}: calculationOperation不能为空");
-                    return null;
-                }
-
-                // 获取constantValue
-                if (!root.TryGetProperty("constantValue", out var constantValueElement))
-                {
-                    _logger.LogError($"规则 {linkerRule.id}: 参数中未找到constantValue字段");
-                    return null;
-                }
-
-                // TryGetDouble throws when the element is not a JSON number, so a quoted "3" lands
-                // in the general catch rather than here.
-                if (!constantValueElement.TryGetDouble(out var constantValue))
-                {
-                    _logger.LogError($"规则 {linkerRule.id}: constantValue必须是有效的数字");
+                    _logger.LogError($"规则 {linkerRule.id}: {ex.Message}");
                     return null;
                 }
 
@@ -135,7 +118,7 @@ namespace Bio.Core.FormSetDC.Actions
 
                         // A failed card only skips that key. If every card fails, an empty,
                         // non-null change set is still returned.
-                        var calculatedValue = CalculateConstantOperation(publisherAnswer, operation, constantValue, linkerRule.id);
+                        var calculatedValue = CalculateConstantOperation(publisherAnswer, root, linkerRule.id);
                         if (calculatedValue.HasValue)
                         {
                             changes.AnswerChanges.Add(resultKey, calculatedValue.Value);
@@ -176,7 +159,7 @@ namespace Bio.Core.FormSetDC.Actions
                         }
                     }
 
-                    var calculatedValue = CalculateConstantOperation(publisherAnswer, operation, constantValue, linkerRule.id);
+                    var calculatedValue = CalculateConstantOperation(publisherAnswer, root, linkerRule.id);
                     if (calculatedValue.HasValue)
                     {
                         changes.AnswerChanges.Add(resultKey, calculatedValue.Value);
@@ -205,57 +188,20 @@ namespace Bio.Core.FormSetDC.Actions
         }
 
         /// <summary>
-        /// A null answer becomes a null string and fails the parse. NumberStyles.Any with the
-        /// invariant culture accepts thousands separators, so "1,234.5" gives 1234.5 and "1,5"
-        /// gives 15.
+        /// ConstantCalculation 计算：单步保持 double 运算并保留两位小数（银行家舍入），多步按顺序以 decimal 运算。
+        /// 答案不是有效数值时记录错误并返回 null，只跳过这一个结果键。
         /// </summary>
-        private decimal? CalculateConstantOperation(object rawAnswer, string operation, double constantValue, Guid ruleId)
+        private decimal? CalculateConstantOperation(object rawAnswer, JsonElement parameters, Guid ruleId)
         {
-            var answerStr = rawAnswer?.ToString();
-
-            if (!double.TryParse(answerStr, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out var numericValue))
+            try
             {
-                _logger.LogError($"规则 {ruleId}: 答案值不是有效的数字: '{answerStr}'");
+                return ConstantCalculation.Calculate(rawAnswer, parameters);
+            }
+            catch (InvalidOperationException ex)
+            {
+                _logger.LogError($"规则 {ruleId}: {ex.Message}");
                 return null;
             }
-
-            double result;
-            // Operation names match case-insensitively, like the type check.
-            switch (operation.ToLowerInvariant())
-            {
-                case "addition":
-                    result = numericValue + constantValue;
-                    break;
-
-                case "subtraction":
-                    result = numericValue - constantValue;
-                    break;
-
-                case "multiplication":
-                    result = numericValue * constantValue;
-                    break;
-
-                case "division":
-                    // Only a zero divisor is rejected. Other results that overflow to infinity or
-                    // NaN reach the decimal conversion below.
-                    if (constantValue == 0)
-                    {
-                        _logger.LogError($"规则 {ruleId}: 除数不能为0");
-                        return null;
-                    }
-                    result = numericValue / constantValue;
-                    break;
-
-                default:
-                    _logger.LogError($"规则 {ruleId}: 不支持的运算类型: {operation}");
-                    return null;
-            }
-
-            // Math.Round uses banker's rounding by default: 10/3 gives 3.33, and 0.125 gives 0.12.
-            // Infinity, NaN or values beyond the decimal range throw OverflowException. The
-            // caller's catch then drops the whole rule, including cards already computed.
-            return Convert.ToDecimal(Math.Round(result, 2));
         }
     }
 }
