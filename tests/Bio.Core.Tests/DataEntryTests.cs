@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Bio.Core.FormSetDC.V2.Internal;
+using Bio.Core.Services;
+using Bio.Models;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Bio.Core.Tests;
@@ -161,5 +163,37 @@ public class DataEntryTests
         Assert.Empty(await data.RowsAsync("tb_drug", "drug_name"));
         Assert.Null(service.GetQuestionValue(data.Q["name"]));
         Assert.Empty(service.GetSubCardIdList(data.RepeatCard.id));
+    }
+
+    [Fact]
+    public async Task Static_data_holds_the_lists_the_rules_by_priority_the_shared_data_and_the_settings()
+    {
+        await using var data = await FormsetTestData.CreateAsync(d => new[]
+        {
+            d.Rule("Later.Rule", new[] { d.Q["name"].id }, new[] { d.Q["note"].id }, null),
+            d.Rule("Earlier.Rule", new[] { d.Q["name"].id }, new[] { d.Q["note"].id }, null)
+        }.Select((rule, index) => { rule.priority = 2 - index; return rule; }));
+        var staticData = data.Host.Services.GetRequiredService<IStaticDataService>();
+        await using (var db = data.Host.CreateDbContext())
+        {
+            db.sys_hospital.Add(new sys_hospital { id = Guid.NewGuid(), name = "第一医院" });
+            await db.SaveChangesAsync();
+        }
+        var changed = 0;
+        staticData.DataChanged += () => changed++;
+
+        await staticData.PreloadAllDataAsync();
+        staticData.UpdateData("today", 1);
+
+        Assert.True(staticData.IsPreloaded);
+        Assert.Equal("第一医院", Assert.Single(staticData.HospitalList).name);
+        var formSet = Assert.Single(staticData.FormSetList);
+        Assert.Equal(3, formSet.form_card.Count);
+        Assert.Equal(new[] { "Earlier.Rule", "Later.Rule" }, staticData.LinkerRules[data.FormSet.id].Select(r => r.action_function));
+        Assert.Equal(1, staticData.SharedData["today"]);
+        Assert.Equal(2, changed);
+        Assert.Equal("true", staticData.GetConfigValue("Authentication:Security:EmptyPasswordAuditEnabled"), ignoreCase: true);
+        Assert.Equal("true", staticData.GetConfigSection("Authentication")["Security"]!["EmptyPasswordAuditEnabled"]!.GetValue<string>(), ignoreCase: true);
+        Assert.Null(staticData.GetConfigSection("Missing"));
     }
 }
