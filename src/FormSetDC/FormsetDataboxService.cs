@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Diagnostics;
 using Bio.Common;
+using Bio.Core.FormSetDC.Actions;
 using Bio.Core.FormSetDC.V2.Internal;
 using Bio.Models;
 using Microsoft.Extensions.Logging;
@@ -47,7 +48,7 @@ public class FormsetDataboxService : IFormsetDataboxService
 
         // 读取各宽表中本事件的行，按创建顺序
         var rows = new List<Dictionary<string, object>>();
-        foreach (var tableName in GetTableNames(formSet))
+        foreach (var tableName in _formsetStaticDataService.TablenameDict.GetValueOrDefault(formSet.id) ?? new List<string>())
         {
             if (!await _targetDataService.TableExistsAsync(tableName))
             {
@@ -204,7 +205,7 @@ public class FormsetDataboxService : IFormsetDataboxService
         await using var transaction = await conn.BeginTransactionAsync();
         foreach (var (targetCardId, targetSubCardId) in targets)
         {
-            foreach (var tableName in GetCardTableNames(dataObject.FormSet, targetCardId))
+            foreach (var tableName in GetCardTableNames(targetCardId))
                 await _targetDataService.DeleteByCardSubIdAsync(tableName, dataObject.PatientEventID, targetCardId, targetSubCardId, conn, transaction);
         }
         await transaction.CommitAsync();
@@ -234,7 +235,7 @@ public class FormsetDataboxService : IFormsetDataboxService
             foreach (var (key, _) in GetRequiredQuestionKeys(dataObject, formSet, form.form_card, visibilityCache))
             {
                 count++;
-                if (HasAnswer(dataObject, key)) answered++;
+                if (QuestionKeyMatcher.HasMeaningfulAnswer(dataObject, key)) answered++;
             }
             dataObject.FormCompletedPercent[form.id] = Percent(answered, count);
             totalCount += count;
@@ -295,18 +296,6 @@ public class FormsetDataboxService : IFormsetDataboxService
         }
     }
 
-    internal static bool HasAnswer(FormsetDatabox dataObject, QuestionKey key)
-    {
-        dataObject.TryGetQuestionAnswer(key, out var answer);
-        return answer switch
-        {
-            null => false,
-            string text => !string.IsNullOrWhiteSpace(text),
-            ICollection collection => collection.Count > 0,
-            _ => true
-        };
-    }
-
     private static decimal Percent(int answered, int count)
         => count == 0 ? 0 : Math.Round(answered * 100m / count, 2);
 
@@ -326,7 +315,7 @@ public class FormsetDataboxService : IFormsetDataboxService
         List<(form_card Card, Guid SubCardId, Guid? ParentSubCardId)> added)
     {
         added.Add((card, subCardId, parentSubCardId));
-        foreach (var tableName in GetCardTableNames(dataObject.FormSet, card.id))
+        foreach (var tableName in GetCardTableNames(card.id))
         {
             var data = BuildRow(dataObject, card, subCardId, parentSubCardId);
             await _targetDataService.InsertAsync(tableName, data, conn, transaction);
@@ -381,11 +370,8 @@ public class FormsetDataboxService : IFormsetDataboxService
         }
     }
 
-    private static IEnumerable<string> GetTableNames(form_form_set formSet)
-        => formSet.form_card.SelectMany(c => c.form_question).Select(q => q.table_name).Where(t => !string.IsNullOrEmpty(t)).Distinct();
-
-    private static IEnumerable<string> GetCardTableNames(form_form_set formSet, Guid cardId)
-        => formSet.form_card.Where(c => c.id == cardId).SelectMany(c => c.form_question).Select(q => q.table_name).Where(t => !string.IsNullOrEmpty(t)).Distinct();
+    private IEnumerable<string> GetCardTableNames(Guid cardId)
+        => _formsetStaticDataService.CardIdToTableNamesDict.GetValueOrDefault(cardId) ?? Enumerable.Empty<string>();
 
     private static bool IsMultiple(form_card card)
         => string.Equals(card.type, "multiple", StringComparison.OrdinalIgnoreCase);

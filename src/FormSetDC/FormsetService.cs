@@ -153,7 +153,7 @@ public class FormsetService : IFormsetService
     {
         var visibilityCache = new Dictionary<(Guid cardId, Guid? subCardId), bool>();
         return FormsetDataboxService.GetRequiredQuestionKeys(_dataObject, FormSet, FormSet.form_card, visibilityCache)
-            .Where(item => !FormsetDataboxService.HasAnswer(_dataObject, item.Key))
+            .Where(item => !QuestionKeyMatcher.HasMeaningfulAnswer(_dataObject, item.Key))
             .Select(item => item.Question)
             .Distinct()
             .ToList();
@@ -326,8 +326,7 @@ public class FormsetService : IFormsetService
             foreach (var ((cardId, subCardId), linkedSubCardId) in changes.LinkedSubCardChanges)
             {
                 _dataObject.SetLinkedSubCard(subCardId, linkedSubCardId);
-                var card = FormSet.form_card.FirstOrDefault(c => c.id == cardId);
-                foreach (var tableName in card?.form_question.Select(q => q.table_name).Distinct() ?? Enumerable.Empty<string>())
+                foreach (var tableName in _serviceScope.ServiceProvider.GetRequiredService<IFormsetStaticDataService>().CardIdToTableNamesDict.GetValueOrDefault(cardId) ?? new HashSet<string>())
                 {
                     if (await targetDataService.QueryRowIdAsync(tableName, PatientEventID, cardId, subCardId) is Guid rowId)
                         await targetDataService.UpdateColumnAsync(tableName, rowId, "linked_card_sub_id", linkedSubCardId!);

@@ -352,7 +352,7 @@ internal static class QuestionKeyMatcher
             relatedSubCardIds.Contains(linkedSubCardId);
     }
 
-    private static bool HasMeaningfulAnswer(IReadonlyFormsetDatabox dataObject, QuestionKey key)
+    internal static bool HasMeaningfulAnswer(IReadonlyFormsetDatabox dataObject, QuestionKey key)
     {
         if (!dataObject.TryGetQuestionAnswer(key, out var answerValue))
         {
