@@ -224,6 +224,8 @@ public class FormsetService : IFormsetService
         if (deleted && patientEventId == PatientEventID)
         {
             _dataObject = await _databoxService.CreateDataObject(PatientEvent, FormSet, RaisePerformanceMetrics);
+            await RunRulesAsync(GetRules());
+            _dataObject.ClearQuestionValueChanges();
             await AfterChangeAsync();
         }
         return deleted;

@@ -147,16 +147,6 @@ public class FormsetStructureExportService : IFormsetStructureExportService
     private FormTemplate MapFormOptimized(form_form formEntity, Dictionary<Guid, List<form_card>> cardsByFormId, Dictionary<Guid, List<form_question>> questionsByCardId)
     {
         var cardEntities = cardsByFormId.GetValueOrDefault(formEntity.id, []);
-        // A form with no cards carries only name, group_name and sort_index.
-        if (!cardEntities.Any())
-        {
-            return new FormTemplate
-            {
-                Id = formEntity.id,
-                Properties = new() { { "name", formEntity.name }, { "group_name", formEntity.group_name }, { "sort_index", formEntity.sort_index } },
-                Items = []
-            };
-        }
 
         // Each card is mapped exactly once. Nesting below links these same objects, so cards
         // attach correctly at any depth, whatever order they arrive in.

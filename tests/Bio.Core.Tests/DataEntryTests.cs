@@ -166,6 +166,24 @@ public class DataEntryTests
     }
 
     [Fact]
+    public async Task After_deleting_an_event_s_data_its_rules_run_again_as_at_opening()
+    {
+        await using var data = await FormsetTestData.CreateAsync(d => new[]
+        {
+            d.Rule("DisplayHidden.DH_11", new[] { d.Q["symptom"].id }, new[] { d.Q["copy"].id }, "发热", "form_question")
+        });
+        await using var service = await data.OpenAsync();
+        await service.SetQuestionValue(data.Q["symptom"], new List<string> { "发热" });
+        Assert.True(service.TryGetQuestionStatus(data.Q["copy"]));
+
+        Assert.True(await service.DeletePatientEventDataAsync(data.Event.id));
+
+        Assert.False(service.TryGetQuestionStatus(data.Q["copy"]));
+        Assert.DoesNotContain(data.Q["copy"].id, service.GetNoAnswerRequiredQuestionList().Select(q => q.id));
+        Assert.Equal(FormsetTestData.BaseColumns.Length - 1, service.GetNoAnswerRequiredQuestionList().Count);
+    }
+
+    [Fact]
     public async Task Static_data_holds_the_lists_the_rules_by_priority_the_shared_data_and_the_settings()
     {
         await using var data = await FormsetTestData.CreateAsync(d => new[]

@@ -121,6 +121,41 @@ public class DesignerTemplateTests
             Assert.Equal(await Designer.ChainAsync(source, form.id, null), await Designer.ChainAsync(target, form.id, null));
     }
 
+    [Fact]
+    public async Task A_form_with_no_cards_is_restored_whole_and_takes_cards_that_move_within_its_project()
+    {
+        await using var host = await TestHost.CreateAsync();
+        var project = new form_project { id = Guid.NewGuid(), name = "心衰随访" };
+        var set = new form_form_set { id = Guid.NewGuid(), name = "随访", project_id = project.id, project_name = project.name };
+        var forms = Enumerable.Range(1, 2).Select(i => new form_form { id = Guid.NewGuid(), name = $"表{i}", sort_index = i, form_set_id = set.id,
+            form_set_name = set.name, project_id = project.id, project_name = project.name, created_at = DateTime.Now }).ToList();
+        await using (var db = host.CreateDbContext())
+        {
+            db.AddRange(project, set);
+            db.AddRange(forms);
+            await db.SaveChangesAsync();
+        }
+        var before = await RowsAsync(host, db => db.form_form);
+        using (var scope = host.Services.CreateScope())
+        {
+            var template = await scope.ServiceProvider.GetRequiredService<IFormsetStructureExportService>().ExportFormsetAsync(set.id);
+            Assert.Empty((await scope.ServiceProvider.GetRequiredService<IFormsetStructureImportService>().ImportAsync(template)).Errors);
+        }
+        Assert.Equal(before, await RowsAsync(host, db => db.form_form));
+
+        using (var scope = host.Services.CreateScope())
+        {
+            var (db, cards, _) = Designer.Services(scope);
+            var form = await db.form_form.Include(f => f.form_card).SingleAsync(f => f.id == forms[0].id);
+            var card = await cards.AddCardToRootAsync(db, form);
+            var target = await db.form_form.Include(f => f.form_card).SingleAsync(f => f.id == forms[1].id);
+            var moved = await cards.CrossMoveCardToAnotherContainerAsync(db, card, target, null);
+            Assert.True(moved.IsSuccess, moved.Message);
+        }
+        Assert.Equal([], await Designer.ChainAsync(host, forms[0].id, null));
+        Assert.Single(await Designer.ChainAsync(host, forms[1].id, null));
+    }
+
     /// <summary>The rows of a query, each as JSON, in a fixed order.</summary>
     private static async Task<List<string>> RowsAsync<T>(TestHost host, Func<CubeDbContext, IQueryable<T>> rows) where T : class
     {
