@@ -63,9 +63,7 @@ public class FormsetService : IFormsetService
         FormSet = _staticDataService.FormSetList.FirstOrDefault(fs => fs.id == PatientEvent.form_set_id)
             ?? throw new InvalidOperationException($"静态数据中未找到患者事件 {PatientEventID} 的表单集 {PatientEvent.form_set_id}");
 
-        _dataObject = await _databoxService.CreateDataObject(PatientEvent, FormSet, RaisePerformanceMetrics);
-        await RunRulesAsync(GetRules());
-        _dataObject.ClearQuestionValueChanges();
+        await LoadDataObjectAsync();
         await _databoxService.RefreshFormCompletedPercent(_dataObject, FormSet, RaisePerformanceMetrics);
 
         RaisePerformanceMetrics(new FormsetPerformanceMetrics
@@ -223,9 +221,7 @@ public class FormsetService : IFormsetService
         var deleted = await _databoxService.DeleteTargetDataByPatientEventIdAsync(patientEventId);
         if (deleted && patientEventId == PatientEventID)
         {
-            _dataObject = await _databoxService.CreateDataObject(PatientEvent, FormSet, RaisePerformanceMetrics);
-            await RunRulesAsync(GetRules());
-            _dataObject.ClearQuestionValueChanges();
+            await LoadDataObjectAsync();
             await AfterChangeAsync();
         }
         return deleted;
@@ -350,6 +346,16 @@ public class FormsetService : IFormsetService
                 await consumableDataService.DeleteUsageAsync(PatientEventID, questionId, subCardId);
         }
         return changedObjectIds;
+    }
+
+    /// <summary>
+    /// 从宽表建立数据盒子并执行全部规则；规则在此造成的变化不算编辑
+    /// </summary>
+    private async Task LoadDataObjectAsync()
+    {
+        _dataObject = await _databoxService.CreateDataObject(PatientEvent, FormSet, RaisePerformanceMetrics);
+        await RunRulesAsync(GetRules());
+        _dataObject.ClearQuestionValueChanges();
     }
 
     private async Task AfterChangeAsync()
