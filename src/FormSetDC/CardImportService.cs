@@ -230,8 +230,8 @@ namespace Bio.Core.FormSetDC
                 updated_at = DateTime.Now
             };
 
-            // 设置卡片类型
-            if (propertiesElement.TryGetProperty("type", out var cardTypeElement))
+            // 设置卡片类型（无properties时顶层type是项类型"card"，不是卡片类型）
+            if (cardJson.TryGetProperty("properties", out _) && propertiesElement.TryGetProperty("type", out var cardTypeElement))
             {
                 newCard.type = cardTypeElement.GetString() ?? "default";
             }
@@ -480,6 +480,9 @@ namespace Bio.Core.FormSetDC
                 question.card_id = parentCardId;
                 context.form_question.Add(question);
             }
+
+            // 在导入事务内保存，下一个子项才能查到它作为链表末尾
+            await context.SaveChangesAsync();
         }
 
         private async Task<object?> FindLastItemInCardAsync(CubeDbContext context, Guid cardId)

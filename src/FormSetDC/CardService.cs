@@ -524,6 +524,11 @@ namespace Bio.Core.FormSetDC
         {
             _logger.LogWarning($"将卡片移动到另一个容器: from {card.form.name}-{card.name}({card.id}) to {(newParentCard == null ? "根目录" : $"{newParentCard.name}({newParentCard.id})")}");
 
+            if (newParentCard != null && (newParentCard.id == card.id || await IsCardChildOfAsync(context, card.id, newParentCard.id)))
+            {
+                throw new InvalidOperationException($"不能将卡片移动到其自身或子卡片中，这会导致循环依赖: {card.name}({card.id}) -> {newParentCard.name}({newParentCard.id})");
+            }
+
             // 使用更严格的事务隔离级别
             using var transaction = await context.Database.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead);
             try
@@ -711,9 +716,9 @@ namespace Bio.Core.FormSetDC
             if (targetParentCard != null)
             {
                 // 检查目标卡片是否合法
-                if (await IsCardChildOfAsync(context, card.id, targetParentCard.id))
+                if (targetParentCard.id == card.id || await IsCardChildOfAsync(context, card.id, targetParentCard.id))
                 {
-                    result.Message = $"不能将卡片移动到其子卡片中，这会导致循环依赖: {card.name}({card.id}) -> {targetParentCard.name}({targetParentCard.id})";
+                    result.Message = $"不能将卡片移动到其自身或子卡片中，这会导致循环依赖: {card.name}({card.id}) -> {targetParentCard.name}({targetParentCard.id})";
                     _logger.LogError(result.Message);
                     return result;
                 }

@@ -43,7 +43,7 @@ namespace Bio.Core.FormSetDC
         /// Keyed by card id across all form sets. A card is repeatable when its type is "multiple",
         /// ignoring case.
         /// </summary>
-        private readonly Dictionary<Guid, bool> _cardIdIsRepeatableDict = new Dictionary<Guid, bool>();
+        private Dictionary<Guid, bool> _cardIdIsRepeatableDict = new Dictionary<Guid, bool>();
 
 
         public FormsetStaticDataService(
@@ -57,8 +57,8 @@ namespace Bio.Core.FormSetDC
         #region FormsetLogic 兼容属性
 
         /// <summary>
-        /// These expose the live dictionaries rather than copies, so a reload clears and refills
-        /// what earlier readers already hold.
+        /// These expose the live dictionaries rather than copies. A reload fills new dictionaries
+        /// and swaps them in, so earlier readers keep a whole, unchanging set.
         /// </summary>
         public IReadOnlyDictionary<Guid, List<string>> TablenameDict => _formSetToTableNamesMap;
         public IReadOnlyDictionary<Guid, Dictionary<string, HashSet<Guid>>> TableNameToCardIdsDict => _formSetTableToCardIdsMap;
@@ -79,14 +79,14 @@ namespace Bio.Core.FormSetDC
                 {
                     var dbContext = scope.ServiceProvider.GetRequiredService<CubeDbContext>();
 
-                    // Clearing first keeps form sets that are no longer in the list from staying
-                    // in the cache.
-                    _formSetToTableNamesMap.Clear();
-                    _formSetTableToCardIdsMap.Clear();
-                    _formsetQuestionListDict.Clear();
-                    _cardIdToTableNamesDict.Clear();
+                    // Filling new maps keeps form sets that are no longer in the list from staying
+                    // in the cache, and readers go on with the old maps until the swap below.
+                    var formSetToTableNamesMap = new Dictionary<Guid, List<string>>();
+                    var formSetTableToCardIdsMap = new Dictionary<Guid, Dictionary<string, HashSet<Guid>>>();
+                    var formsetQuestionListDict = new Dictionary<Guid, List<form_question>>();
+                    var cardIdToTableNamesDict = new Dictionary<Guid, HashSet<string>>();
                     var formSets = staticDataService.FormSetList;
-                    _cardIdIsRepeatableDict.Clear();
+                    var cardIdIsRepeatableDict = new Dictionary<Guid, bool>();
                     foreach (var formSet in formSets)
                     {
                         var tableNamesInFormSet = new List<string>();
@@ -111,10 +111,10 @@ namespace Bio.Core.FormSetDC
                                     // Created on the first question, so a form set with no
                                     // questions has an empty table list but no entry here.
                                     Dictionary<string, HashSet<Guid>> tableToCardIds;
-                                    if (!_formSetTableToCardIdsMap.TryGetValue(formSet.id, out tableToCardIds))
+                                    if (!formSetTableToCardIdsMap.TryGetValue(formSet.id, out tableToCardIds))
                                     {
                                         tableToCardIds = new Dictionary<string, HashSet<Guid>>();
-                                        _formSetTableToCardIdsMap[formSet.id] = tableToCardIds;
+                                        formSetTableToCardIdsMap[formSet.id] = tableToCardIds;
                                     }
 
                                     HashSet<Guid> cardIdSet;
@@ -128,27 +128,32 @@ namespace Bio.Core.FormSetDC
                                     HashSet<string> tableNames;
                                     // Shared across form sets, so a card id that appears in two
                                     // sets collects the tables of both.
-                                    if (!_cardIdToTableNamesDict.TryGetValue(card.id, out tableNames))
+                                    if (!cardIdToTableNamesDict.TryGetValue(card.id, out tableNames))
                                     {
                                         tableNames = new HashSet<string>();
-                                        _cardIdToTableNamesDict[card.id] = tableNames;
+                                        cardIdToTableNamesDict[card.id] = tableNames;
                                     }
                                     tableNames.Add(question.table_name);
 
                                     // The first sighting of a card decides its flag. Cards without
                                     // questions never get an entry and count as not repeatable.
-                                    if (!_cardIdIsRepeatableDict.ContainsKey(card.id))
+                                    if (!cardIdIsRepeatableDict.ContainsKey(card.id))
                                     {
-                                        _cardIdIsRepeatableDict[card.id] = string.Equals(card.type, "multiple", StringComparison.OrdinalIgnoreCase);
+                                        cardIdIsRepeatableDict[card.id] = string.Equals(card.type, "multiple", StringComparison.OrdinalIgnoreCase);
                                     }
                                 }
                             }
                         }
                         // Add throws on a repeated form set id. The catch block then clears the
                         // caches.
-                        _formSetToTableNamesMap.Add(formSet.id, tableNamesInFormSet);
-                        _formsetQuestionListDict.Add(formSet.id, questionsInFormSet);
+                        formSetToTableNamesMap.Add(formSet.id, tableNamesInFormSet);
+                        formsetQuestionListDict.Add(formSet.id, questionsInFormSet);
                     }
+                    _formSetToTableNamesMap = formSetToTableNamesMap;
+                    _formSetTableToCardIdsMap = formSetTableToCardIdsMap;
+                    _formsetQuestionListDict = formsetQuestionListDict;
+                    _cardIdToTableNamesDict = cardIdToTableNamesDict;
+                    _cardIdIsRepeatableDict = cardIdIsRepeatableDict;
                     _logger.LogWarning($"== PreloadAllDataAsync 完成，用时：{stopwatch.ElapsedMilliseconds} 毫秒");
                     return Task.CompletedTask;
                 }
@@ -156,10 +161,10 @@ namespace Bio.Core.FormSetDC
             catch (Exception ex)
             {
                 _logger.LogError(ex, "预加载表单集数据失败");
-                _formSetToTableNamesMap.Clear();
-                _formSetTableToCardIdsMap.Clear();
-                _formsetQuestionListDict.Clear();
-                _cardIdToTableNamesDict.Clear();
+                _formSetToTableNamesMap = new();
+                _formSetTableToCardIdsMap = new();
+                _formsetQuestionListDict = new();
+                _cardIdToTableNamesDict = new();
                 return Task.CompletedTask;
             }
         }

@@ -627,9 +627,8 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
         ArgumentNullException.ThrowIfNull(question);
         
         // RemoveQuestionFromCardAsync and AddQuestionToCardAsync each run in their own
-        // ExecuteDbTransactionAsync call, and both results are ignored. If the add fails after the
-        // remove succeeded, the question is left unlinked from every chain while this method still
-        // completes.
+        // ExecuteDbTransactionAsync call. A step that fails makes this method report false, though
+        // a remove that succeeded before a failed add stays committed.
         return await ExecuteDbTransactionAsync(async (context) =>
         {
             // 获取问题的原始卡片
@@ -643,10 +642,16 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
             }
             
             // 从源卡片中移除问题
-            await RemoveQuestionFromCardAsync(sourceCard, question);
+            if (!await RemoveQuestionFromCardAsync(sourceCard, question))
+            {
+                throw new InvalidOperationException($"从卡片 {sourceCard.id} 移除问题 {question.id} 失败");
+            }
             
             // 将问题添加到目标卡片（这会自动修改链表关系）
-            await AddQuestionToCardAsync(card, question);
+            if (!await AddQuestionToCardAsync(card, question))
+            {
+                throw new InvalidOperationException($"添加问题 {question.id} 到卡片 {card.id} 失败");
+            }
             
         }, $"移动问题 {question.id} 到卡片 {card.id}");
     }
@@ -678,23 +683,32 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
         // tracked from those helpers to save.
         return await ExecuteDbTransactionAsync(async (context) =>
         {
+            // 不能移动到自身或其子卡片中
+            for (var ancestor = newParentCard; ancestor != null; ancestor = ancestor.parent_id == null ? null : await context.form_card.FindAsync(ancestor.parent_id))
+            {
+                if (ancestor.id == card.id)
+                {
+                    throw new InvalidOperationException($"不能将卡片 {card.id} 移动到其自身或子卡片中");
+                }
+            }
+
             // 从原始容器中移除
             if (card.parent_id == null)
             {
                 // 原始卡片在表单中
                 var sourceForm = await context.form_form.FindAsync(card.form_id);
-                if (sourceForm != null)
+                if (sourceForm != null && !await RemoveCardFromFormAsync(sourceForm, card))
                 {
-                    await RemoveCardFromFormAsync(sourceForm, card);
+                    throw new InvalidOperationException($"从表单 {sourceForm.id} 移除卡片 {card.id} 失败");
                 }
             }
             else
             {
                 // 原始卡片在另一个卡片中
                 var sourceParentCard = await context.form_card.FindAsync(card.parent_id);
-                if (sourceParentCard != null)
+                if (sourceParentCard != null && !await RemoveCardFromCardAsync(sourceParentCard, card))
                 {
-                    await RemoveCardFromCardAsync(sourceParentCard, card);
+                    throw new InvalidOperationException($"从卡片 {sourceParentCard.id} 移除子卡片 {card.id} 失败");
                 }
             }
             
@@ -714,7 +728,10 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                 }
                 
                 // 第2步：将卡片添加到新父卡片中
-                await AddCardToCardAsync(newParentCard, card);
+                if (!await AddCardToCardAsync(newParentCard, card))
+                {
+                    throw new InvalidOperationException($"添加卡片 {card.id} 到卡片 {newParentCard.id} 失败");
+                }
             }
             else if (newParentForm != null)
             {
@@ -729,7 +746,10 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
                 }
                 
                 // 第2步：将卡片添加到新表单中
-                await AddCardToFormAsync(newParentForm, card);
+                if (!await AddCardToFormAsync(newParentForm, card))
+                {
+                    throw new InvalidOperationException($"添加卡片 {card.id} 到表单 {newParentForm.id} 失败");
+                }
             }
             
             // 保存更改

@@ -258,8 +258,8 @@ namespace Bio.Core.Services
                 updated_at = DateTime.Now
             };
 
-            // 处理卡片类型
-            if (propertiesElement.Value.TryGetProperty("type", out var cardType))
+            // 处理卡片类型（无properties时顶层type是项类型"card"，不是卡片类型）
+            if (cardJson.TryGetProperty("properties", out _) && propertiesElement.Value.TryGetProperty("type", out var cardType))
             {
                 card.type = cardType.GetString() ?? "default";
             }

@@ -310,9 +310,12 @@ public class CardService
         // With no new parent the card goes to the root of its current form. With a parent, form is
         // passed as null and the parent decides where it goes.
         var thisForm = newParentCard?.form ?? card.form;
-        await _basicCardService.MoveCardToAnotherContainerAsync(card,
+        if (!await _basicCardService.MoveCardToAnotherContainerAsync(card,
             newParentCard: newParentCard,
-            newParentForm: newParentCard == null ? thisForm : null);
+            newParentForm: newParentCard == null ? thisForm : null))
+        {
+            throw new InvalidOperationException($"移动卡片 {card.id} 失败");
+        }
     }
 
     /// <summary>
@@ -339,9 +342,9 @@ public class CardService
         targetForm ??= card.form;
 
         // 检查循环依赖
-        if (targetParentCard != null && await IsCardChildOfAsync(context, card.id, targetParentCard.id))
+        if (targetParentCard != null && (targetParentCard.id == card.id || await IsCardChildOfAsync(context, card.id, targetParentCard.id)))
         {
-            result.Message = $"不能将卡片移动到其子卡片中，这会导致循环依赖: {card.name}({card.id}) -> {targetParentCard.name}({targetParentCard.id})";
+            result.Message = $"不能将卡片移动到其自身或子卡片中，这会导致循环依赖: {card.name}({card.id}) -> {targetParentCard.name}({targetParentCard.id})";
             _logger.LogError(result.Message);
             return result;
         }

@@ -98,6 +98,9 @@ public class DesignerCardTests
         Assert.True(await basic.RemoveCardFromCardAsync(a, c));
         Assert.Equal([b.id], await Designer.ChainAsync(host, formId, null, a.id));
         Assert.Equal([q2.id], await Designer.ChainAsync(host, formId, a.id, q3.id, c.id));
+
+        // a step that fails makes the move fail
+        Assert.False(await basic.MoveQuestionToCardAsync(basic.CreateNewCard(form), q2));
     }
 
     [Fact]
@@ -107,7 +110,7 @@ public class DesignerCardTests
         var sourceId = await Designer.AddFormAsync(host);
         var targetId = await Designer.AddFormAsync(host, withColumns: false);
         using var scope = host.Services.CreateScope();
-        var (db, cards, _) = Designer.Services(scope);
+        var (db, cards, basic) = Designer.Services(scope);
         var source = await db.form_form.Include(f => f.form_card).SingleAsync(f => f.id == sourceId);
         var target = await db.form_form.Include(f => f.form_card).SingleAsync(f => f.id == targetId);
         var columns = await Designer.ColumnsAsync(db);
@@ -122,6 +125,11 @@ public class DesignerCardTests
         Assert.False((await cards.CrossMoveCardToAnotherContainerAsync(db, a, source, s)).IsSuccess);
         var routed = ActivatorUtilities.CreateInstance<CardService>(scope.ServiceProvider);
         Assert.False((await routed.CrossMoveCardToAnotherContainerAsync(db, a, source, s)).IsSuccess);
+        Assert.False((await cards.CrossMoveCardToAnotherContainerAsync(db, a, source, a)).IsSuccess);
+        Assert.False((await routed.CrossMoveCardToAnotherContainerAsync(db, a, source, a)).IsSuccess);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => cards.MoveCardToAnotherContainerAsync(db, a, s));
+        Assert.False(await basic.MoveCardToAnotherContainerAsync(a, s, null));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => routed.MoveCardToAnotherContainerAsync(db, a, s));
 
         var result = await cards.CrossMoveCardToAnotherContainerAsync(db, a, target, t);
         Assert.True(result.IsSuccess, result.Message);

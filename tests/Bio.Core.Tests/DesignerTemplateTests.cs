@@ -52,6 +52,10 @@ public class DesignerTemplateTests
         Assert.Equal(columns[1].id, (await check.form_question.SingleAsync(q => q.id == subItems.Single())).column_definition_id);
         var rule = await check.form_linker_rule.SingleAsync(r => r.formset_id == form.form_set_id && r.publish_obj_id!.Contains(items[0]));
         Assert.Equal(("显示", "是,否&是", subItems.Single()), (rule.rule_name, rule.parameters, rule.subscribe_obj_id!.Single()));
+
+        // a card with no properties object gets the default card type, not the item type "card"
+        var bare = await scope.ServiceProvider.GetRequiredService<CardImportService>().ImportCardFromJsonAsync(db, form, null, "{\"type\":\"card\",\"name\":\"空\",\"items\":[]}");
+        Assert.Equal("default", Assert.Single(bare.ImportedCards).type);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Bio.Core.FormSetDC;
@@ -21,7 +22,8 @@ public class LinkerRuleTests
         await using var data = await FormsetTestData.CreateAsync(d => new[]
         {
             d.Rule("Answer.Clear", new[] { d.Q["symptom"].id, d.Q["height"].id }, new[] { d.Q["name"].id, d.HiddenCard.id, d.RepeatCard.id },
-                "{\"trigger\":\"toValue\",\"toValues\":[\"无\"],\"scope\":\"allRows\"}")
+                "{\"trigger\":\"toValue\",\"toValues\":[\"无\"],\"scope\":\"allRows\"}"),
+            d.Rule("Answer.Clear", new[] { d.Q["height"].id }, new[] { d.Q["name"].id }, "{\"trigger\":1}")
         }, events: true);
         await using var service = await data.OpenAsync();
         await service.AddSubCard(data.EventCard.id); // no drug row yet: a row of its own
@@ -42,7 +44,8 @@ public class LinkerRuleTests
         Assert.Empty(await data.RowsAsync("tb_drug", "id"));
         Assert.Empty(await data.RowsAsync("tb_event", "id"));
 
-        // each edit starts a new change log, so symptom's change does not fire again on height's
+        // each edit starts a new change log, so symptom's change does not fire again on height's;
+        // a rule whose parameters do not parse clears nothing
         await service.SetQuestionValue(data.Q["name"], "王五");
         await service.SetQuestionValue(data.Q["height"], 170m);
         Assert.Equal("王五", service.GetQuestionValue(data.Q["name"]));
@@ -131,7 +134,8 @@ public class LinkerRuleTests
         await using var data = await FormsetTestData.CreateAsync(d => new[]
         {
             d.Rule("NumericDisplayHidden.Execute", new[] { d.Q["height"].id }, new[] { d.Q["weight"].id, d.Q["bmi"].id }, ">=100", "form_question"),
-            d.Rule("NumericDisplayHidden.Execute", new[] { d.Q["height"].id }, new[] { d.HiddenCard.id }, "<50", "form_card")
+            d.Rule("NumericDisplayHidden.Execute", new[] { d.Q["height"].id }, new[] { d.HiddenCard.id }, "<50", "form_card"),
+            d.Rule("NumericDisplayHidden.Execute", new[] { d.Q["note"].id }, new[] { d.Q["total"].id }, "<100", "form_question")
         });
         await using var service = await data.OpenAsync();
         Assert.False(service.TryGetQuestionStatus(data.Q["weight"]));
@@ -143,6 +147,11 @@ public class LinkerRuleTests
         await service.SetQuestionValue(data.Q["height"], 30m);
         Assert.False(service.TryGetQuestionStatus(data.Q["bmi"]));
         Assert.True(service.TryGetCardStatus(data.HiddenCard.id));
+
+        // in a comma-decimal locale a text answer's comma is the decimal point, not a thousands separator
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        await service.SetQuestionValue(data.Q["note"], "99,5");
+        Assert.True(service.TryGetQuestionStatus(data.Q["total"]));
     }
 
     [Fact]

@@ -20,8 +20,8 @@ public partial class AnswerHandler
 
     /// <summary>
     /// Builds the changes produced when a published answer change satisfies this rule's trigger.
-    /// Returns null when the rule has no publisher or subscriber, when no change matches, or when
-    /// nothing would be cleared, so callers treat null as "no effect".
+    /// Returns null when the rule has no publisher or subscriber, when its parameters do not parse,
+    /// when no change matches, or when nothing would be cleared, so callers treat null as "no effect".
     /// </summary>
     public DataboxChanges? Clear(IReadonlyFormsetDatabox dataObject, form_linker_rule linkerRule)
     {
@@ -37,9 +37,15 @@ public partial class AnswerHandler
             return null;
         }
 
-        // A missing, blank or unparsable parameter string yields the defaults: any change
-        // triggers, exact matching, same-row scope.
+        // A missing or blank parameter string yields the defaults: any change triggers, exact
+        // matching, same-row scope. An unparsable one leaves the rule without effect.
         var config = ParseConfig(linkerRule.parameters);
+        if (config == null)
+        {
+            _logger.LogWarning("规则 {RuleId}: Answer.Clear 参数无法解析: {Parameters}", linkerRule.id, linkerRule.parameters);
+            return null;
+        }
+
         var matchedPublishChanges = GetMatchedPublishChanges(
             dataObject,
             linkerRule.publish_obj_id,
@@ -455,7 +461,7 @@ public partial class AnswerHandler
         };
     }
 
-    private static AnswerClearConfig ParseConfig(string? parameters)
+    private static AnswerClearConfig? ParseConfig(string? parameters)
     {
         if (string.IsNullOrWhiteSpace(parameters))
         {
@@ -480,7 +486,7 @@ public partial class AnswerHandler
         }
         catch
         {
-            return new AnswerClearConfig();
+            return null;
         }
     }
 

@@ -65,8 +65,7 @@ namespace Bio.Core.FormSetDC.Actions
                               (heightKeys.Any(k => k.SubCardId != null) || weightKeys.Any(k => k.SubCardId != null));
 
             // Rows are used only when the BMI target sits in sub-cards and at least one input does
-            // too. An input that lies outside rows has a null SubCardId, so it matches no row and
-            // that row is skipped.
+            // too. An input that lies outside rows has a null SubCardId and serves every row.
             if (isMultiRow)
             {
                 // 多行数据：按SubCardId匹配，每一对身高体重独立计算BMI
@@ -74,10 +73,10 @@ namespace Bio.Core.FormSetDC.Actions
                 {
                     // 找到对应相同SubCardId的身高和体重
                     var matchingHeightKey = heightKeys.FirstOrDefault(hk =>
-                        hk.SubCardId == bmiResultKey.SubCardId);
+                        hk.SubCardId == bmiResultKey.SubCardId || hk.SubCardId == null);
                     // Matching is by equal SubCardId, and the first match wins.
                     var matchingWeightKey = weightKeys.FirstOrDefault(wk =>
-                        wk.SubCardId == bmiResultKey.SubCardId);
+                        wk.SubCardId == bmiResultKey.SubCardId || wk.SubCardId == null);
 
                     // FirstOrDefault yields default(QuestionKey) when nothing matches, and that is
                     // the not-found test.

@@ -124,7 +124,7 @@ namespace Bio.Core.FormSetDC.Actions
                         // and duplicates are kept.
                         if (!string.IsNullOrEmpty(value) && parametersDict?.TryGetValue(value, out var paramValue) == true)
                         {
-                            var paramValueStr = paramValue.ToString() ?? string.Empty;
+                            var paramValueStr = paramValue?.ToString() ?? string.Empty;
                             if (!string.IsNullOrEmpty(paramValueStr))
                             {
                                 copyData.Add(paramValueStr);
@@ -166,7 +166,7 @@ namespace Bio.Core.FormSetDC.Actions
                     {
                         if (!string.IsNullOrEmpty(value) && parametersDict?.TryGetValue(value, out var paramValue) == true)
                         {
-                            var paramValueStr = paramValue.ToString() ?? string.Empty;
+                            var paramValueStr = paramValue?.ToString() ?? string.Empty;
                             if (!string.IsNullOrEmpty(paramValueStr))
                             {
                                 copyData.Add(paramValueStr);

@@ -25,6 +25,11 @@ public class HealthGadgetsHandler
     private readonly IDbContextFactory<CubeDbContext> _contextFactory;
 
     /// <summary>
+    /// HealthGadgetsService 的控制台日志工厂，所有实例共用一个
+    /// </summary>
+    private static readonly ILoggerFactory ConsoleLoggerFactory = LoggerFactory.Create(builder => { builder.AddConsole(); });
+
+    /// <summary>
     /// 初始化 HealthGadgetsHandler 的新实例。
     /// </summary>
     /// <param name="logger">日志记录器</param>
@@ -42,14 +47,13 @@ public class HealthGadgetsHandler
     /// </summary>
     private HealthGadgetsService HealthGadgetsService
     {
-        // The service is built once per handler on first use. It logs through its own console
-        // logger factory, not through the injected logger.
+        // The service is built once per handler on first use. It logs through the console logger
+        // factory that all handlers share, not through the injected logger.
         get
         {
             if (_healthGadgetsService == null)
             {
-                var loggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder => { builder.AddConsole(); });
-                var logger = loggerFactory.CreateLogger<HealthGadgetsService>();
+                var logger = ConsoleLoggerFactory.CreateLogger<HealthGadgetsService>();
                 _healthGadgetsService = new HealthGadgetsService(_contextFactory, logger);
             }
 

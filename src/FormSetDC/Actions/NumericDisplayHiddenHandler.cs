@@ -146,13 +146,13 @@ public class NumericDisplayHiddenHandler
     }
 
     /// <summary>
-    /// Invariant culture is tried first so "1.5" parses everywhere; current culture is only a
-    /// fallback for local formats.
+    /// Invariant culture is tried first, without thousands separators, so "1.5" parses everywhere;
+    /// current culture is only a fallback for local formats such as "1,5".
     /// </summary>
     private static bool TryConvertDecimal(object value, out decimal result)
     {
         var text = Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim();
-        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture,
+        return decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture,
                    out result)
                || decimal.TryParse(text, NumberStyles.Number,
                    CultureInfo.CurrentCulture, out result);

@@ -366,7 +366,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     {
         await Task.Run(() =>
         {
-            var initialMainCount = _currentCacheCount;
+            var initialMainCount = GetTotalCacheCount();
             var initialTotalCount = GetTotalCacheCount();
             
             // 主缓存清理
