@@ -5,7 +5,6 @@ namespace Bio.Core.FormSetDC
     /// <summary>
     /// 提供 FormsetDatabox 的只读访问接口。
     /// 这些属性旨在供 IFormsetService 持有的副本使用，以调用子服务方法。
-    /// 这是目前的一个变通方案，主要目标是重构。
     /// </summary>
     public interface IReadonlyFormsetDatabox
     {

@@ -122,7 +122,7 @@ namespace Bio.Core.Services
                 result.Message = $"成功导入卡片，共导入1个根卡片及其子项，{totalQuestionCount}个问题，以及{importedRulesCount}条规则";
                 // Only the root card is returned; its descendants are reached through it and
                 // counted in the message.
-                result.ImportedCards = new List<form_card> { rootCard }; // 对外仍返回根卡片列表
+                result.ImportedCards = new List<form_card> { rootCard };
                 result.ImportedQuestionCount = totalQuestionCount;
                 result.ImportedRulesCount = importedRulesCount;
 

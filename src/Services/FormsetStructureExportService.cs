@@ -96,8 +96,8 @@ public class FormsetStructureExportService : IFormsetStructureExportService
         // --- 组装逻辑 ---
         var templateData = new FormsetTemplate
         {
-            Properties = formsetProperties, // <--- 使用动态创建的完整字典
-            Forms = forms.Select(f => MapFormOptimized(f, cardsByFormId, questionsByCardId)).ToList(),
+            Properties = formsetProperties,
+            Forms = forms.Select(f => MapForm(f, cardsByFormId, questionsByCardId)).ToList(),
             Rules = rules.Select(MapRule).ToList()
         };
 
@@ -143,14 +143,13 @@ public class FormsetStructureExportService : IFormsetStructureExportService
     }
 
 
-    // 已优化的映射方法
-    private FormTemplate MapFormOptimized(form_form formEntity, Dictionary<Guid, List<form_card>> cardsByFormId, Dictionary<Guid, List<form_question>> questionsByCardId)
+    private FormTemplate MapForm(form_form formEntity, Dictionary<Guid, List<form_card>> cardsByFormId, Dictionary<Guid, List<form_question>> questionsByCardId)
     {
         var cardEntities = cardsByFormId.GetValueOrDefault(formEntity.id, []);
 
         // Each card is mapped exactly once. Nesting below links these same objects, so cards
         // attach correctly at any depth, whatever order they arrive in.
-        var cardDtoMap = cardEntities.ToDictionary(c => c.id, c => MapCardOnlyOptimized(c, questionsByCardId));
+        var cardDtoMap = cardEntities.ToDictionary(c => c.id, c => MapCardOnly(c, questionsByCardId));
 
         foreach (var cardEntity in cardEntities)
         {
@@ -178,8 +177,7 @@ public class FormsetStructureExportService : IFormsetStructureExportService
         };
     }
 
-    // 已优化的映射方法
-    private CardTemplate MapCardOnlyOptimized(form_card cardEntity, Dictionary<Guid, List<form_question>> questionsByCardId)
+    private CardTemplate MapCardOnly(form_card cardEntity, Dictionary<Guid, List<form_question>> questionsByCardId)
     {
         var questionEntities = questionsByCardId.GetValueOrDefault(cardEntity.id, []);
         var cardProperties = CreatePropertiesFromEntity(cardEntity);
@@ -216,7 +214,7 @@ public class FormsetStructureExportService : IFormsetStructureExportService
         };
     }
 
-    // --- 辅助方法：通用属性复制（增强列表处理） ---
+    // --- 辅助方法：通用属性复制 ---
     private Dictionary<string, object> CreatePropertiesFromEntity(object? entity)
     {
         // A null entity yields an empty dictionary.

@@ -16,7 +16,7 @@ namespace Bio.Core.Services
         Task InitializeImportAsync(Guid formSetId, CancellationToken cancellationToken = default);
 
         /// <summary>
-        /// 导入添加子卡（使用批量客户端）
+        /// 导入添加子卡
         /// </summary>
         /// <param name="patientEventId">访视ID</param>
         /// <param name="patientId">患者ID</param>
@@ -37,7 +37,7 @@ namespace Bio.Core.Services
         Task<Guid> AddSubCardWithIdImportAsync(Guid patientEventId, Guid patientId, Guid cardId, Guid subCardId, CancellationToken cancellationToken = default);
 
         /// <summary>
-        /// 导入设置题目值（使用批量客户端）
+        /// 导入设置题目值
         /// </summary>
         /// <param name="patientEventId">访视ID</param>
         /// <param name="patientId">患者ID</param>

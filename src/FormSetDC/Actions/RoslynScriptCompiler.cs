@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 namespace Bio.Core.FormSetDC.Actions;
 
 /// <summary>
-/// Roslyn脚本编译器 - 缓存干净实现
+/// Roslyn脚本编译器
 /// </summary>
 public class RoslynScriptCompiler : IScriptCompiler, IDisposable
 {
@@ -34,7 +34,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     private readonly string _precompiledAssemblyContextKey;
     private readonly Script<object> _precompiledAssemblyContext;
     
-    // 简化的缓存配置
+    // 缓存配置
     private int _currentCacheCount = 0;
     
     // 缓存配置常量
@@ -59,7 +59,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
         _logger = logger;
         _scriptCache = memoryCache; // 保留接口兼容性
         
-        // ✅ 程序集预编译优化：构建通用的 ScriptOptions
+        // 构建通用的 ScriptOptions
         var assemblies = new List<Assembly>();
         
         try
@@ -82,10 +82,10 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
             .WithImports("System", "System.Linq", "System.Collections.Generic")
             .WithReferences(assemblies);
         
-        // ✅ 创建程序集上下文标识（用于区分不同的预编译上下文）
+        // 创建程序集上下文标识（用于区分不同的预编译上下文）
         _precompiledAssemblyContextKey = GenerateAssemblyContextKey(assemblies);
         
-        // ✅ 预编译程序集上下文（空脚本，仅用于程序集预编译）
+        // 预编译程序集上下文（空脚本，仅用于程序集预编译）
         _precompiledAssemblyContext = PrecompileAssemblyContext();
         
         // 启动定期清理任务
@@ -160,7 +160,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     }
     
     /// <summary>
-    /// 执行C#脚本（程序集预编译优化版本）
+    /// 执行C#脚本
     /// </summary>
     public async Task<object> ExecuteAsync(string scriptCode, object globals)
     {
@@ -171,7 +171,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
             
             var scriptHash = ComputeHash(scriptCode);
             
-            // ✅ 简化缓存键：只使用脚本哈希和globals类型
+            // 缓存键：只使用脚本哈希和globals类型
             var globalsTypeName = globals.GetType().FullName ?? "Unknown";
             // The key omits the globals instance. Only its runtime type matters, e.g.
             // "9E107D9D372BB6826BD81D3542A419D6_My.Globals".
@@ -209,14 +209,14 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     }
     
     /// <summary>
-    /// 清理脚本缓存（程序集预编译优化版本）
+    /// 清理脚本缓存
     /// </summary>
     public void ClearCache(string? scriptId = null)
     {
         // A non-empty scriptId must be the full cache key ("<hash>_<type>") to remove anything.
         if (string.IsNullOrEmpty(scriptId))
         {
-            // 清理所有脚本缓存 - ✅保持程序集上下文复用优势
+            // 清理所有脚本缓存，保持程序集上下文复用
             _scriptContentCache.Clear();
             
             _currentCacheCount = 0;
@@ -224,7 +224,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
         }
         else
         {
-            // 清理特定脚本缓存 - 简化为直接使用 scriptId
+            // 清理特定脚本缓存（直接使用 scriptId）
             _scriptContentCache.TryRemove(scriptId, out _);
             // Decrements even when no entry was removed, so _currentCacheCount can drift below the
             // real entry count.
@@ -252,7 +252,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
         
         // 清理脚本内容缓存
         _scriptContentCache.TryRemove(cacheKey, out _); // 保持清理主缓存
-        Interlocked.Decrement(ref _currentCacheCount); // ✅ 更新主缓存计数
+        Interlocked.Decrement(ref _currentCacheCount); // 更新主缓存计数
         
         _logger.LogInformation("已清除脚本缓存，缓存键: {CacheKey}", cacheKey);
     }
@@ -285,8 +285,8 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
         // 添加到脚本内容缓存
         AddToScriptContentCache(cacheKey, script);
         
-        // ✅ 增加缓存计数
-        var newMainCount = Interlocked.Increment(ref _currentCacheCount);
+        // 增加缓存计数
+        Interlocked.Increment(ref _currentCacheCount);
         var compilationTime = (DateTime.UtcNow - startTime).TotalMilliseconds;
         var scriptCacheCount = _scriptContentCache.Count;
         
@@ -398,7 +398,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     }
     
     /// <summary>
-    /// 定期清理方法（程序集预编译优化版本）
+    /// 定期清理方法
     /// </summary>
     private void PerformCleanup(object? state)
     {
@@ -435,7 +435,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     }
     
     /// <summary>
-    /// 打印缓存统计信息（程序集预编译优化版本）
+    /// 打印缓存统计信息
     /// </summary>
     public void LogCacheStatistics()
     {
@@ -478,7 +478,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     }
     
     /// <summary>
-    /// 释放资源（程序集预编译优化版本）
+    /// 释放资源
     /// </summary>
     public void Dispose()
     {
@@ -486,7 +486,7 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
         // referenced by this instance.
         _cleanupTimer?.Dispose();
         
-        // ✅ 程序集预编译优化：保持程序集上下文复用，不释放预编译脚本
+        // 保持程序集上下文复用，不释放预编译脚本
         // 这样第二次执行时仍然可以享受到预编译的速度优势
         // 如果需要清理，请显式调用 ClearCache() 方法
         

@@ -138,7 +138,7 @@ LIMIT 1";
         }
 
         /// <summary>
-        /// 查询多张表（并行查询优化）
+        /// 并行查询多张表
         /// </summary>
         public async Task<Dictionary<string, List<Dictionary<string, object?>>>> QueryMultipleTablesAsync(
             IEnumerable<string> tableNames,
