@@ -58,19 +58,19 @@ namespace Bio.Core.FormSetDC
                     // The tail is the only item with next_uid == null. Zero tails means the chain
                     // is cyclic, and two or more means it is split; either way the method throws
                     // and nothing is written.
-                    var items1 = items.Where(item => item.next_uid == null).ToList();
-                    if (items1 == null || items1.Count != 1)
+                    var tailItems = items.Where(item => item.next_uid == null).ToList();
+                    if (tailItems == null || tailItems.Count != 1)
                     {
                         throw new Exception("根目录卡片链表异常");
                     }
-                    // Despite the name, this is the tail of the chain. The new card is appended
-                    // after it, so it becomes the last card at root level.
-                    var itemsFirst = items1.First();
-                    var itemsFirstCard = await context.form_card.FindAsync(itemsFirst.id);
-                    itemsFirstCard!.next_uid = newCard.id;
-                    newCard.pre_uid = itemsFirstCard.id;
+                    // The new card is appended after the tail, so it becomes the last card at root
+                    // level.
+                    var tailItem = tailItems.First();
+                    var tailCard = await context.form_card.FindAsync(tailItem.id);
+                    tailCard!.next_uid = newCard.id;
+                    newCard.pre_uid = tailCard.id;
 
-                    context.form_card.Update(itemsFirstCard!);
+                    context.form_card.Update(tailCard!);
                 }
 
 
@@ -133,26 +133,26 @@ namespace Bio.Core.FormSetDC
                 }
                 else
                 {
-                    var items1 = items.Where(item => item.next_uid == null).ToList();
-                    if (items1 == null || items1.Count != 1)
+                    var tailItems = items.Where(item => item.next_uid == null).ToList();
+                    if (tailItems == null || tailItems.Count != 1)
                     {
                         throw new Exception("父卡片容器中的卡片链表异常");
                     }
-                    var firstItem = items1.First();
+                    var tailItem = tailItems.First();
                     // The tail of a parent card's container can be either a card or a question, so
                     // the row to update is looked up in the table that item_type names.
-                    newCard.pre_uid = firstItem.id;
-                    if (firstItem.item_type == "Card")
+                    newCard.pre_uid = tailItem.id;
+                    if (tailItem.item_type == "Card")
                     {
-                        var itemsFirst = await context.form_card.FindAsync(firstItem.id);
-                        itemsFirst!.next_uid = newCard.id;
-                        context.form_card.Update(itemsFirst!);
+                        var tailCard = await context.form_card.FindAsync(tailItem.id);
+                        tailCard!.next_uid = newCard.id;
+                        context.form_card.Update(tailCard!);
                     }
-                    else if (firstItem.item_type == "Question")
+                    else if (tailItem.item_type == "Question")
                     {
-                        var itemsFirst = await context.form_question.FindAsync(firstItem.id);
-                        itemsFirst!.next_uid = newCard.id;
-                        context.form_question.Update(itemsFirst!);
+                        var tailQuestion = await context.form_question.FindAsync(tailItem.id);
+                        tailQuestion!.next_uid = newCard.id;
+                        context.form_question.Update(tailQuestion!);
 
                     }
                 }
@@ -229,27 +229,27 @@ namespace Bio.Core.FormSetDC
             var items = await GetItemInContainerAsync(context, card.form, card);
             if (items != null && items.Count > 0)
             {
-                var itemsFirst = items.Where(item => item.next_uid == null).ToList();
-                if (itemsFirst == null || itemsFirst.Count != 1)
+                var tailItems = items.Where(item => item.next_uid == null).ToList();
+                if (tailItems == null || tailItems.Count != 1)
                 {
                     throw new Exception("父卡片容器中的卡片链表异常");
                 }
-                var firstItem = itemsFirst.First();
+                var tailItem = tailItems.First();
                 // The new question is appended after the current tail. Its own next_uid keeps its
                 // default, which this method leaves unset.
-                newQuestion.pre_uid = firstItem.id;
+                newQuestion.pre_uid = tailItem.id;
 
-                if (firstItem!.item_type == "Question")
+                if (tailItem!.item_type == "Question")
                 {
-                    var firstItemQ = await context.form_question.FindAsync(firstItem.id);
-                    firstItemQ!.next_uid = newQuestion.id;
-                    context.form_question.Update(firstItemQ!);
+                    var tailQuestion = await context.form_question.FindAsync(tailItem.id);
+                    tailQuestion!.next_uid = newQuestion.id;
+                    context.form_question.Update(tailQuestion!);
                 }
-                else if (firstItem!.item_type == "Card")
+                else if (tailItem!.item_type == "Card")
                 {
-                    var firstItemC = await context.form_card.FindAsync(firstItem.id);
-                    firstItemC!.next_uid = newQuestion.id;
-                    context.form_card.Update(firstItemC!);
+                    var tailCard = await context.form_card.FindAsync(tailItem.id);
+                    tailCard!.next_uid = newQuestion.id;
+                    context.form_card.Update(tailCard!);
                 }
             }
 
@@ -626,12 +626,12 @@ namespace Bio.Core.FormSetDC
                 _logger.LogWarning($"移动前card: {card.pre_uid ?? Guid.Empty} - {card.id} - {card.next_uid ?? Guid.Empty} - Card");
 
                 // 将被移动的卡片挂在相应容器最后一个项后
-                var itemList1 = await GetItemInContainerAsync(context, card.form, newParentCard);
-                if (itemList1 != null && itemList1.Count > 0)
+                var targetItemList = await GetItemInContainerAsync(context, card.form, newParentCard);
+                if (targetItemList != null && targetItemList.Count > 0)
                 {
                     // The target's tail is the item with next_uid == null. If none is found,
                     // card.pre_uid keeps its previous value.
-                    var lastItem = itemList1.LastOrDefault(item => item.next_uid == null);
+                    var lastItem = targetItemList.LastOrDefault(item => item.next_uid == null);
                     if (lastItem != null)
                     {
                         _logger.LogWarning($"目标容器最后一项: {lastItem.pre_uid ?? Guid.Empty} - {lastItem.id} - {lastItem.next_uid ?? Guid.Empty} - {lastItem.item_type} - {lastItem.name}");
@@ -859,10 +859,10 @@ namespace Bio.Core.FormSetDC
                     card.next_uid = null;
 
                     // 目标位置目前的最后一项
-                    var itemListLast = await GetItemInContainerAsync(context, targetForm, targetParentCard);
-                    if (itemListLast != null && itemListLast.Count > 0)
+                    var targetItemList = await GetItemInContainerAsync(context, targetForm, targetParentCard);
+                    if (targetItemList != null && targetItemList.Count > 0)
                     {
-                        var lastItem = itemListLast.LastOrDefault(item => item.next_uid == null);
+                        var lastItem = targetItemList.LastOrDefault(item => item.next_uid == null);
                         if (lastItem != null)
                         {
                             _logger.LogWarning($"目标容器的最后一项: {lastItem.name}({lastItem.id}) - {lastItem.item_type}" +
@@ -1219,10 +1219,10 @@ namespace Bio.Core.FormSetDC
             }
 
             // 按链表顺序输出项
-            var items1 = items.ToList();
+            var unloggedItems = items.ToList();
 
             // 查找第一个项（pre_uid==null）
-            var logItem = items1.Where(item => item.pre_uid == null).FirstOrDefault();
+            var logItem = unloggedItems.Where(item => item.pre_uid == null).FirstOrDefault();
             if (logItem != null)
             {
                 _logger.LogWarning($"GetItemInContainerAsync: {Guid.Empty} - {logItem.id} - {logItem.next_uid} - {logItem.item_type} - {logItem.name}");
@@ -1239,8 +1239,8 @@ namespace Bio.Core.FormSetDC
                             // so the chain is logged only up to that break.
                             break;
                         }
-                        // 从items1中删除原来的项
-                        items1.Remove(logItem);
+                        // 从unloggedItems中删除原来的项
+                        unloggedItems.Remove(logItem);
                         // 更新当前项
                         logItem = nextItem;
                         _logger.LogWarning($"GetItemInContainerAsync: {logItem.pre_uid} - {logItem.id} - {(logItem.next_uid ?? Guid.Empty)} - {logItem.item_type} - {logItem.name}");
@@ -1249,15 +1249,15 @@ namespace Bio.Core.FormSetDC
                     // 最后一个项模型处理
                     if (logItem.next_uid == null)
                     {
-                        items1.Remove(logItem);
+                        unloggedItems.Remove(logItem);
                     }
 
                 }
 
                 // 打印剩余的项
-                if (items1.Count > 0)
+                if (unloggedItems.Count > 0)
                 {
-                    foreach (var item in items1)
+                    foreach (var item in unloggedItems)
                     {
                         _logger.LogWarning($"GetItemInContainerAsync: {item.pre_uid} - {item.id} - {(item.next_uid ?? Guid.Empty)} - {item.item_type} - {item.name}");
                     }

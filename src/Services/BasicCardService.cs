@@ -128,7 +128,7 @@ public class BasicCardService : BaseDbService<BasicCardService>, IBasicCardServi
             // chain. The tail of the whole chain is therefore the last sub-card with next_uid
             // null. If there is no sub-card with a null next_uid, the last question is taken as
             // the tail instead.
-            var lastLinkedListItemInCard = await context.form_card.Where(q => q.parent_id ==parentCard.id && q.next_uid == null)
+            var lastLinkedListItemInCard = await context.form_card.Where(c => c.parent_id ==parentCard.id && c.next_uid == null)
                 .FirstOrDefaultAsync();
             if (lastLinkedListItemInCard != null)
             {

@@ -232,7 +232,7 @@ namespace Bio.Core.Services
 
             // The name is looked up in properties first, then at the top level, and a timestamped
             // default is used when both are missing or null.
-            var values = (propertiesElement.Value.TryGetProperty("name", out var nameElement) ? nameElement.GetString() : null)
+            var cardName = (propertiesElement.Value.TryGetProperty("name", out var nameElement) ? nameElement.GetString() : null)
                 ?? (cardJson.TryGetProperty("name", out var topLevelName) ? topLevelName.GetString() : null)
                 ?? $"导入卡片-{DateTime.Now:yyyyMMddHHmmss}";
 
@@ -240,7 +240,7 @@ namespace Bio.Core.Services
             var card = new form_card
             {
                 id = Guid.NewGuid(),
-                name = values,
+                name = cardName,
                 parent_id = parentCardId,
                 form_id = form.id,
                 form_name = form.name,

@@ -62,10 +62,7 @@ public class CardService
     public async Task<form_question> AddQuestionToCardAsync(CubeDbContext context, form_card card,
         column_definition column)
     {
-        var newQuestion = await _basicCardService.CreateAndAddQuestionToCardAsync(card, column);
-
-
-        return newQuestion;
+        return await _basicCardService.CreateAndAddQuestionToCardAsync(card, column);
     }
 
     public async Task MoveCardUpAsync(CubeDbContext context, form_card card)
@@ -185,61 +182,61 @@ public class CardService
             {
                 case { Item1: "Card", Item2: "Card" }:
                     var item1Entity = await context.form_card.FindAsync(item1.id);
-                    var c2 = await context.form_card.FindAsync(item2.id);
+                    var item2Card = await context.form_card.FindAsync(item2.id);
 
                     // The order matters here. item1 takes item2's old successor and item2 takes
                     // item1's old predecessor before the two point at each other. If the last two
                     // assignments ran first, the old outer links would be lost.
-                    item1Entity.next_uid = c2.next_uid;
-                    c2.pre_uid = item1Entity.pre_uid;
+                    item1Entity.next_uid = item2Card.next_uid;
+                    item2Card.pre_uid = item1Entity.pre_uid;
 
-                    c2.next_uid = item1Entity.id;
-                    item1Entity.pre_uid = c2.id;
+                    item2Card.next_uid = item1Entity.id;
+                    item1Entity.pre_uid = item2Card.id;
 
                     context.form_card.Update(item1Entity);
-                    context.form_card.Update(c2);
+                    context.form_card.Update(item2Card);
                     break;
 
                 case { Item1: "Card", Item2: "Question" }:
                     item1Entity = await context.form_card.FindAsync(item1.id);
-                    var c3 = await context.form_question.FindAsync(item2.id);
+                    var item2Question = await context.form_question.FindAsync(item2.id);
 
-                    item1Entity.next_uid = c3.next_uid;
-                    c3.pre_uid = item1Entity.pre_uid;
+                    item1Entity.next_uid = item2Question.next_uid;
+                    item2Question.pre_uid = item1Entity.pre_uid;
 
-                    c3.next_uid = item1Entity.id;
-                    item1Entity.pre_uid = c3.id;
+                    item2Question.next_uid = item1Entity.id;
+                    item1Entity.pre_uid = item2Question.id;
 
                     context.form_card.Update(item1Entity);
-                    context.form_question.Update(c3);
+                    context.form_question.Update(item2Question);
                     break;
 
                 case { Item1: "Question", Item2: "Card" }:
                     var question = await context.form_question.FindAsync(item1.id);
-                    var c4 = await context.form_card.FindAsync(item2.id);
+                    item2Card = await context.form_card.FindAsync(item2.id);
 
-                    question.next_uid = c4.next_uid;
-                    c4.pre_uid = question.pre_uid;
+                    question.next_uid = item2Card.next_uid;
+                    item2Card.pre_uid = question.pre_uid;
 
-                    c4.next_uid = question.id;
-                    question.pre_uid = c4.id;
+                    item2Card.next_uid = question.id;
+                    question.pre_uid = item2Card.id;
 
                     context.form_question.Update(question);
-                    context.form_card.Update(c4);
+                    context.form_card.Update(item2Card);
                     break;
 
                 case { Item1: "Question", Item2: "Question" }:
                     question = await context.form_question.FindAsync(item1.id);
-                    var question2 = await context.form_question.FindAsync(item2.id);
+                    item2Question = await context.form_question.FindAsync(item2.id);
 
-                    question.next_uid = question2.next_uid;
-                    question2.pre_uid = question.pre_uid;
+                    question.next_uid = item2Question.next_uid;
+                    item2Question.pre_uid = question.pre_uid;
 
-                    question2.next_uid = question.id;
-                    question.pre_uid = question2.id;
+                    item2Question.next_uid = question.id;
+                    question.pre_uid = item2Question.id;
 
                     context.form_question.Update(question);
-                    context.form_question.Update(question2);
+                    context.form_question.Update(item2Question);
                     break;
             }
 
@@ -776,8 +773,8 @@ public class CardService
 
         // The list is copied only for logging. The chain is followed from its head, and anything
         // left over is logged as an item off the chain. itemList itself is returned unchanged.
-        var itemList1 = itemList.ToList();
-        var logItem = itemList1
+        var unloggedItems = itemList.ToList();
+        var logItem = unloggedItems
             .Where(item => item.pre_uid == null)
             .FirstOrDefault();
 
@@ -787,22 +784,22 @@ public class CardService
                 $"GetItemInContainerAsync: {Guid.Empty} - {logItem.id} - {logItem.next_uid} - {logItem.item_type} - {logItem.name}");
             while (logItem.next_uid != null)
             {
-                var item2 = itemList.Where(item => item.id == logItem.next_uid).FirstOrDefault();
+                var nextItem = itemList.Where(item => item.id == logItem.next_uid).FirstOrDefault();
                 // The walk stops at a dangling next_uid, so a broken chain ends the log and does
                 // not throw.
-                if (item2 == null) break;
+                if (nextItem == null) break;
 
-                itemList1.Remove(logItem);
-                logItem = item2;
+                unloggedItems.Remove(logItem);
+                logItem = nextItem;
                 _logger.LogWarning(
                     $"GetItemInContainerAsync: {logItem.pre_uid} - {logItem.id} - {logItem.next_uid ?? Guid.Empty} - {logItem.item_type} - {logItem.name}");
 
-                if (logItem.next_uid == null) itemList1.Remove(logItem);
+                if (logItem.next_uid == null) unloggedItems.Remove(logItem);
             }
 
-            if (itemList1.Count > 0)
+            if (unloggedItems.Count > 0)
             {
-                foreach (var item in itemList1)
+                foreach (var item in unloggedItems)
                 {
                     _logger.LogWarning(
                         $"GetItemInContainerAsync: {item.pre_uid} - {item.id} - {item.next_uid ?? Guid.Empty} - {item.item_type} - {item.name}");
