@@ -27,8 +27,6 @@ namespace Bio.Core.FormSetDC.Actions
         /// </summary>
         public DataboxChanges BMI(IReadonlyFormsetDatabox dataObject, form_linker_rule linkerRule)
         {
-            DateTime st = DateTime.Now;
-
             // publish_obj_id must be [height, weight] in that order, and subscribe_obj_id must be
             // [BMI].
             if (linkerRule.publish_obj_id == null || linkerRule.publish_obj_id.Count != 2)

@@ -83,37 +83,37 @@ namespace Bio.Core.FormSetDC.Actions
             if (hasSubCard)
             {
                 // 按SubCardId匹配：订阅者的每个题都尝试找到对应SubCardId的发布者
-                foreach (var subscribe_QuestionKey in subscriberKeys)
+                foreach (var subscriberKey in subscriberKeys)
                 {
                     // 找到匹配SubCardId的发布者（使用Guid?的显式比较）
-                    var publisher_QuestionKey = System.Linq.Enumerable.FirstOrDefault(publisherKeys, pk =>
+                    var publisherKey = System.Linq.Enumerable.FirstOrDefault(publisherKeys, pk =>
                     {
-                        var pkCardId = pk.SubCardId;
-                        var subCardId = subscribe_QuestionKey.SubCardId;
-                        if (pkCardId.HasValue != subCardId.HasValue)
+                        var pkSubCardId = pk.SubCardId;
+                        var subCardId = subscriberKey.SubCardId;
+                        if (pkSubCardId.HasValue != subCardId.HasValue)
                             return false;
-                        if (!pkCardId.HasValue)
+                        if (!pkSubCardId.HasValue)
                             return true; // 两者都是null，认为匹配
-                        return pkCardId.GetValueOrDefault() == subCardId.GetValueOrDefault();
+                        return pkSubCardId.GetValueOrDefault() == subCardId.GetValueOrDefault();
                     });
-                    if (publisher_QuestionKey.Equals(default(QuestionKey)))
+                    if (publisherKey.Equals(default(QuestionKey)))
                     {
-                        _logger.LogWarning($"找不到与订阅者SubCardId {subscribe_QuestionKey.SubCardId} 匹配的发布者。");
+                        _logger.LogWarning($"找不到与订阅者SubCardId {subscriberKey.SubCardId} 匹配的发布者。");
                         continue;
                     }
 
                     // A missing publisher answer skips only this card, while the non-sub-card path
                     // returns null.
-                    if (!dataObject.TryGetQuestionAnswer(publisher_QuestionKey, out var publisher_answer))
+                    if (!dataObject.TryGetQuestionAnswer(publisherKey, out var publisherAnswer))
                     {
-                        _logger.LogError($"发布问题的QuestionValue不存在: {publisher_QuestionKey}");
+                        _logger.LogError($"发布问题的QuestionValue不存在: {publisherKey}");
                         continue;
                     }
 
                     // The answer must be exactly List<string>. Any other shape is skipped.
-                    if (publisher_answer is not List<string> valueList)
+                    if (publisherAnswer is not List<string> valueList)
                     {
-                        _logger.LogWarning($"发布问题的答案不是List<string>类型: {publisher_QuestionKey}");
+                        _logger.LogWarning($"发布问题的答案不是List<string>类型: {publisherKey}");
                         continue;
                     }
 
@@ -134,32 +134,32 @@ namespace Bio.Core.FormSetDC.Actions
 
                     // An empty list is still written, which clears the subscriber answer for that
                     // card.
-                    changes.AnswerChanges.Add(subscribe_QuestionKey, copyData);
-                    _logger.LogDebug($"按SubCardId匹配复制值: 发布者={publisher_QuestionKey}, 订阅者={subscribe_QuestionKey}, 值数量={copyData.Count}");
+                    changes.AnswerChanges.Add(subscriberKey, copyData);
+                    _logger.LogDebug($"按SubCardId匹配复制值: 发布者={publisherKey}, 订阅者={subscriberKey}, 值数量={copyData.Count}");
                 }
             }
             else
             {
                 // 使用Last()获取最后一个键（兼容尾数不为0的数据）
-                var publisher_QuestionKey = System.Linq.Enumerable.Last(publisherKeys);
-                var subscribe_QuestionKey = System.Linq.Enumerable.Last(subscriberKeys);
+                var publisherKey = System.Linq.Enumerable.Last(publisherKeys);
+                var subscriberKey = System.Linq.Enumerable.Last(subscriberKeys);
 
                 // Both keys come from Last(), which keeps the highest-index key when a question
                 // has several.
-                if (!dataObject.TryGetQuestionAnswer(publisher_QuestionKey, out var publisher_answer))
+                if (!dataObject.TryGetQuestionAnswer(publisherKey, out var publisherAnswer))
                 {
-                    _logger.LogError($"发布问题的QuestionValue不存在: {publisher_QuestionKey}");
+                    _logger.LogError($"发布问题的QuestionValue不存在: {publisherKey}");
                     return null;
                 }
                 // Here the subscriber must already hold an answer entry, though its value is
                 // unused. The sub-card path has no such check.
-                if (!dataObject.TryGetQuestionAnswer(subscribe_QuestionKey, out var subscribe_answer))
+                if (!dataObject.TryGetQuestionAnswer(subscriberKey, out _))
                 {
-                    _logger.LogError($"订阅问题的QuestionValue不存在: {subscribe_QuestionKey}");
+                    _logger.LogError($"订阅问题的QuestionValue不存在: {subscriberKey}");
                     return null;
                 }
 
-                if (publisher_answer is List<string> valueList)
+                if (publisherAnswer is List<string> valueList)
                 {
                     var copyData = new List<string>();
                     foreach (var value in valueList)
@@ -174,12 +174,12 @@ namespace Bio.Core.FormSetDC.Actions
                         }
                     }
                     // The copied list replaces the subscriber's whole answer.
-                    changes.AnswerChanges.Add(subscribe_QuestionKey, copyData);
-                    _logger.LogDebug($"使用Last()匹配复制值: 发布者={publisher_QuestionKey}, 订阅者={subscribe_QuestionKey}, 值数量={copyData.Count}");
+                    changes.AnswerChanges.Add(subscriberKey, copyData);
+                    _logger.LogDebug($"使用Last()匹配复制值: 发布者={publisherKey}, 订阅者={subscriberKey}, 值数量={copyData.Count}");
                 }
                 else
                 {
-                    _logger.LogWarning($"发布问题的答案不是List<string>类型: {publisher_QuestionKey}");
+                    _logger.LogWarning($"发布问题的答案不是List<string>类型: {publisherKey}");
                     return null;
                 }
             }

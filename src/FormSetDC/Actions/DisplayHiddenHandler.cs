@@ -180,8 +180,8 @@ namespace Bio.Core.FormSetDC.Actions
                         continue;
                     }
 
-                    var publisherQuestionKeysLocalForCheck = dataObject.GetQuestionKeysForQuestionId(publisherId);
-                    bool isPublisherSubCard = publisherQuestionKeysLocalForCheck != null && publisherQuestionKeysLocalForCheck.Any(k => k.SubCardId.HasValue);
+                    var publisherQuestionKeysLocal = dataObject.GetQuestionKeysForQuestionId(publisherId);
+                    bool isPublisherSubCard = publisherQuestionKeysLocal != null && publisherQuestionKeysLocal.Any(k => k.SubCardId.HasValue);
                     // Per-row handling applies only when both sides live in sub-cards and the
                     // publisher is not a basicinfo field. Otherwise all subscriber keys share the
                     // single answer read above.
@@ -191,7 +191,6 @@ namespace Bio.Core.FormSetDC.Actions
 
                     if (isSubscriberSubCard)
                     {
-                        var publisherQuestionKeysLocal = publisherQuestionKeysLocalForCheck;
                         if (publisherQuestionKeysLocal == null || !publisherQuestionKeysLocal.Any())
                         {
                             _logger.LogInformation("规则 {ruleId}: 无法找到发布者问题ID '{publisherId}' 对应的 QuestionKey。", linkerRule.id, publisherId);
@@ -381,11 +380,9 @@ namespace Bio.Core.FormSetDC.Actions
                 }
             }
 
-            // This repeats the sub-card test above. It is true only when the subscriber has
-            // sub-card keys and at least one non-basicinfo publisher does too.
-            bool isSubscriberSubCardFinal = (subscribeType == "form_question" && subscribeQuestionKeys != null && subscribeQuestionKeys.Any(k => k.SubCardId.HasValue)) && isSubscriberSubCard;
-
-            if (isSubscriberSubCardFinal && subscribeQuestionKeys != null)
+            // True only when the subscriber has sub-card keys and at least one non-basicinfo
+            // publisher does too.
+            if (isSubscriberSubCard && subscribeQuestionKeys != null)
             {
                 foreach (QuestionKey subKey in subscribeQuestionKeys)
                 {
@@ -709,8 +706,8 @@ namespace Bio.Core.FormSetDC.Actions
             }
 
             // 检查订阅者是否为SubCard内部字段
-            var publisherQuestionKeysForCheck = dataObject.GetQuestionKeysForQuestionId(publisherId);
-            bool isPublisherSubCardForOption = publisherQuestionKeysForCheck != null && publisherQuestionKeysForCheck.Any(k => k.SubCardId.HasValue);
+            var publisherQuestionKeys = dataObject.GetQuestionKeysForQuestionId(publisherId);
+            bool isPublisherSubCardForOption = publisherQuestionKeys != null && publisherQuestionKeys.Any(k => k.SubCardId.HasValue);
             // Rows are matched by SubCardId only when both questions have sub-card keys. Otherwise
             // the publisher's last occurrence drives every subscriber key.
             bool isSubscriberSubCard = subscribeQuestionKeys.Any(k => k.SubCardId.HasValue) && isPublisherSubCardForOption;
@@ -720,8 +717,6 @@ namespace Bio.Core.FormSetDC.Actions
             {
                 var changes = new DataboxChanges();
 
-                // 获取发布者的所有QuestionKey
-                var publisherQuestionKeys = publisherQuestionKeysForCheck;
                 if (publisherQuestionKeys == null || !publisherQuestionKeys.Any())
                 {
                     _logger.LogInformation("规则 {ruleId}: 无法找到发布者问题ID '{publisherId}' 对应的 QuestionKey。",
@@ -814,13 +809,13 @@ namespace Bio.Core.FormSetDC.Actions
             }
 
             // 如果订阅者不是SubCard内部字段，则正常处理（使用发布者的最后一个问题）
-            if (publisherQuestionKeysForCheck == null || !publisherQuestionKeysForCheck.Any())
+            if (publisherQuestionKeys == null || !publisherQuestionKeys.Any())
             {
                 _logger.LogInformation("规则 {ruleId}: 无法找到发布者问题ID '{publisherId}' 对应的 QuestionKey。",
                     linkerRule.id, publisherId);
                 return null;
             }
-            QuestionKey publisherQuestionKey = publisherQuestionKeysForCheck.Last();
+            QuestionKey publisherQuestionKey = publisherQuestionKeys.Last();
 
             // 获取发布者问题的答案
             if (!dataObject.TryGetQuestionAnswer(publisherQuestionKey, out var answer))

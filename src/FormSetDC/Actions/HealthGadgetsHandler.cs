@@ -114,12 +114,12 @@ public class HealthGadgetsHandler
                 if (dataObject.PatientID != correctPatientId)
                 {
                     // 使用 FormsetDatabox 类来设置 PatientID
-                    if (dataObject is FormsetDatabox databObjectInstance)
+                    if (dataObject is FormsetDatabox databox)
                     {
                         // The patient on the visit decides which patient gets the tags. The form's
                         // own PatientID is overwritten only when the object is a FormsetDatabox.
                         // Otherwise the tags still go to the visit's patient.
-                        databObjectInstance.PatientID = correctPatientId;
+                        databox.PatientID = correctPatientId;
                     }
                     else
                     {
@@ -201,11 +201,11 @@ public class HealthGadgetsHandler
                     {
                         // As with height, a non-empty list stores its first element, and any other
                         // answer, including an empty list, is stored as it is.
-                        if (publisherAnswer is IList<object> exerciseArray && exerciseArray.Any())
+                        if (publisherAnswer is IList<object> bmiArray && bmiArray.Any())
                         {
                             // 如果是数组，存储第一个元素
                             HealthGadgetsService.AddUniquePatientTag(correctPatientId.ToString(), "bmi_value",
-                                exerciseArray.First()).Wait();
+                                bmiArray.First()).Wait();
                         }
                         else
                         {

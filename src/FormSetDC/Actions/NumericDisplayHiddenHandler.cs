@@ -42,17 +42,17 @@ public class NumericDisplayHiddenHandler
         }
 
         var changes = new DataboxChanges();
-        foreach (var subscribeQuestionId in linkerRule.subscribe_obj_id)
+        foreach (var subscribeId in linkerRule.subscribe_obj_id)
         {
             // Card subscribers take their visibility from the card rules; every other subscriber
             // is treated as a question.
             if (linkerRule.subscribe_obj_calss == "form_card")
             {
-                ApplyCardVisibility(dataObject, changes, publishKeys, subscribeQuestionId, comparisonOperator, threshold);
+                ApplyCardVisibility(dataObject, changes, publishKeys, subscribeId, comparisonOperator, threshold);
                 continue;
             }
 
-            foreach (var subscribeKey in dataObject.GetQuestionKeysForQuestionId(subscribeQuestionId))
+            foreach (var subscribeKey in dataObject.GetQuestionKeysForQuestionId(subscribeId))
             {
                 // A subscriber in a sub-card reads the publisher from that sub-card, otherwise
                 // from the top level.

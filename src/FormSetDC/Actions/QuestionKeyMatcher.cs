@@ -324,9 +324,9 @@ internal static class QuestionKeyMatcher
             relatedSubCardIds.Add(linkedSubCardId);
         }
 
-        foreach (var childSubCardId in dataObject.GetLinkedSubCardIdList(targetSubCardId))
+        foreach (var backLinkedSubCardId in dataObject.GetLinkedSubCardIdList(targetSubCardId))
         {
-            relatedSubCardIds.Add(childSubCardId);
+            relatedSubCardIds.Add(backLinkedSubCardId);
         }
 
         return candidateKeys

@@ -2,7 +2,6 @@ using Bio.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
-using CoreDb = global::Bio.Models;
 
 namespace Bio.Core.FormSetDC.Actions;
 
@@ -14,11 +13,11 @@ namespace Bio.Core.FormSetDC.Actions;
 public class ReferenceHandler
 {
     private readonly ILogger<ReferenceHandler> _logger;
-    private readonly IDbContextFactory<CoreDb.CubeDbContext> _contextFactory;
+    private readonly IDbContextFactory<CubeDbContext> _contextFactory;
 
     public ReferenceHandler(
         ILogger<ReferenceHandler> logger,
-        IDbContextFactory<CoreDb.CubeDbContext> contextFactory)
+        IDbContextFactory<CubeDbContext> contextFactory)
     {
         _logger = logger;
         _contextFactory = contextFactory;
@@ -394,8 +393,7 @@ public class ReferenceHandler
         {
             try
             {
-                var formatted = string.Format(config.Format, normalizedValues.Cast<object?>().ToArray()).Trim();
-                return formatted;
+                return string.Format(config.Format, normalizedValues.Cast<object?>().ToArray()).Trim();
             }
             catch
             {
@@ -487,8 +485,8 @@ public class ReferenceHandler
 
     private static bool IsCardVisible(IReadonlyFormsetDatabox dataObject, Guid cardId, Guid? subCardId)
     {
-        return dataObject.TryGetCardVisibility(cardId, subCardId, out var isActive)
-               && isActive;
+        return dataObject.TryGetCardVisibility(cardId, subCardId, out var isVisible)
+               && isVisible;
     }
 
     private sealed class ReferenceOptionConfig
