@@ -270,7 +270,7 @@ public class FormsetLinkerRuleExecutor : IFormsetLinkerRuleExecutor, IDisposable
             return null;
         }
 
-        var handlerTypeName = $"{"Bio.Core.FormSetDC.Actions."}{parts[0]}Handler";
+        var handlerTypeName = $"Bio.Core.FormSetDC.Actions.{parts[0]}Handler";
         var methodName = parts[1];
         // Type.GetType with a bare name searches only the calling assembly and the core library,
         // so handler types must live in this assembly.

@@ -128,7 +128,7 @@ public class ScopedPermissionService : IPermissionService
         var now = DateTime.UtcNow;
         // Here the check runs against UTC now with no time-zone conversion, unlike
         // GetDataScopesAsync. Each role counts once, however many scope rows carry it.
-        var attachments = await db.sys_user_role_scope
+        var scopeRoleIds = await db.sys_user_role_scope
             .Where(s => s.user_id == userId
                      && (s.valid_from == null || s.valid_from <= now)
                      && (s.valid_until == null || s.valid_until > now))
@@ -138,7 +138,7 @@ public class ScopedPermissionService : IPermissionService
 
         // Union removes roles that are both directly assigned and attached through a scope, so the
         // Contains list holds no repeats.
-        var allRoleIds = directRoleIds.Union(attachments).ToList();
+        var allRoleIds = directRoleIds.Union(scopeRoleIds).ToList();
 
         // A user with no roles at all, or an unknown userId, has no permissions, so the permission
         // query is skipped.

@@ -498,18 +498,8 @@ namespace Bio.Services
             
             if (hospitalizedInfo == null) return null;
             
-            // 处理字段类型转换
-            DateTime? startDate = hospitalizedInfo.hospitalized_start_date switch
-            {
-                DateTime dt => dt,
-                _ => null
-            };
-            
-            DateTime? endDate = hospitalizedInfo.hospitalized_end_date switch
-            {
-                DateTime dt => dt,
-                _ => null
-            };
+            var startDate = hospitalizedInfo.hospitalized_start_date;
+            var endDate = hospitalizedInfo.hospitalized_end_date;
             
             if (startDate.HasValue && endDate.HasValue)
             {
@@ -533,18 +523,8 @@ namespace Bio.Services
             // hospitalisation row exists.
             if (hospitalizedInfo == null) return null;
             
-            // 处理字段类型转换
-            DateTime? startDate = hospitalizedInfo.hospitalized_start_date switch
-            {
-                DateTime dt => dt,
-                _ => null
-            };
-            
-            DateTime? endDate = hospitalizedInfo.hospitalized_end_date switch
-            {
-                DateTime dt => dt,
-                _ => null
-            };
+            var startDate = hospitalizedInfo.hospitalized_start_date;
+            var endDate = hospitalizedInfo.hospitalized_end_date;
             
             if (startDate.HasValue && endDate.HasValue)
             {

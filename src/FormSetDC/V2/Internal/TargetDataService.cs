@@ -50,11 +50,10 @@ namespace Bio.Core.FormSetDC.V2.Internal
             EnsureSafeIdentifier(tableName);
             // created_at then id give a stable row order across calls.
             var sql = $"SELECT * FROM {TargetSchema}.{tableName} WHERE patient_event_id = @patient_event_id ORDER BY created_at, id";
-            var result = await ExecuteQueryAsync(sql, new Dictionary<string, object?>
+            return await ExecuteQueryAsync(sql, new Dictionary<string, object?>
             {
                 ["patient_event_id"] = patientEventId
             });
-            return result;
         }
 
         public async Task<List<Dictionary<string, object?>>> QueryByPatientEventIdAsync(
@@ -65,11 +64,10 @@ namespace Bio.Core.FormSetDC.V2.Internal
         {
             EnsureSafeIdentifier(tableName);
             var sql = $"SELECT * FROM {TargetSchema}.{tableName} WHERE patient_event_id = @patient_event_id ORDER BY created_at, id";
-            var result = await ExecuteQueryAsync(sql, new Dictionary<string, object?>
+            return await ExecuteQueryAsync(sql, new Dictionary<string, object?>
             {
                 ["patient_event_id"] = patientEventId
             }, conn, transaction);
-            return result;
         }
 
         /// <summary>
@@ -211,8 +209,7 @@ LIMIT 1";
         /// </summary>
         public async Task<bool> UpdateColumnAsync(string tableName, Guid id, string columnName, object? value)
         {
-            var result = await UpdateColumnsAsync(tableName, id, new Dictionary<string, object?> { [columnName] = value });
-            return result;
+            return await UpdateColumnsAsync(tableName, id, new Dictionary<string, object?> { [columnName] = value });
         }
 
         /// <summary>
