@@ -19,11 +19,11 @@ namespace Bio.Core.FormSetDC;
 /// </summary>
 public class FormSetServiceFactory
 {
+    private readonly IServiceScopeFactory _serviceScopeFactory;
     /// <summary>
     /// The context factory is passed on to the service, not used here, so the service can create
     /// its own DbContext instances instead of a scoped one.
     /// </summary>
-    private readonly IServiceScopeFactory _serviceScopeFactory;
     private readonly IDbContextFactory<CubeDbContext> _contextFactory;
 
     public FormSetServiceFactory(
