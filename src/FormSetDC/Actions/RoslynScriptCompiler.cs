@@ -366,13 +366,13 @@ public class RoslynScriptCompiler : IScriptCompiler, IDisposable
     {
         await Task.Run(() =>
         {
-            var initialMainCount = GetTotalCacheCount();
+            var initialMainCount = _currentCacheCount;
             var initialTotalCount = GetTotalCacheCount();
             
             // 主缓存清理
             var removeMainCount = Math.Min(
                 SCRIPT_CONTENT_CACHE_MAX_SIZE, 
-                initialMainCount / 3);
+                initialTotalCount / 3);
             
             // Takes keys in enumeration order, not by age or use.
             var keysToRemoveMain = _scriptContentCache.Keys
